@@ -1009,7 +1009,7 @@ namespace BlueCollarTrolls
                 return "";
             }
             return string.Join(",",
-                item.m_shared.m_name,
+                Trolward.PrefabNameOf(item),
                 item.m_stack.ToString(CultureInfo.InvariantCulture),
                 item.m_quality.ToString(CultureInfo.InvariantCulture),
                 item.m_variant.ToString(CultureInfo.InvariantCulture),

@@ -427,7 +427,7 @@ namespace BlueCollarTrolls
             return r;
         }
 
-        private static string SharedName(string prefabName)
+        internal static string SharedName(string prefabName)
         {
             if (ObjectDB.instance != null)
             {

@@ -139,7 +139,7 @@ namespace BlueCollarTrolls
             if (anim < 0) anim = which == "walk" ? 0 : 1;
             s_fitHeight = height;
             Jotunn.Logger.LogInfo("[Blue Collar Trolls] loading farmer " + which + " from " + path);
-            slot = U.Clip.Load(file, anim, height, textureAlpha: true);
+            slot = U.Clip.Load(file, anim, height, true);
             return slot;
         }
 

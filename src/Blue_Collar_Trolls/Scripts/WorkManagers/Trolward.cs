@@ -1488,7 +1488,7 @@ namespace BlueCollarTrolls
                 if (pickable == null || !pickable.CanBePicked()) return false;
                 if (BlueCollarTrollsPlugin.FarmingOnlyPlantedCrops.Value)
                 {
-                    bool planted = pickable.GetComponentInParent<Plant>() != null || pickable.GetComponentInParent<FarmPlot>() != null;
+                    bool planted = m_farmingPlot != null || pickable.GetComponentInParent<Plant>() != null || pickable.GetComponentInParent<FarmPlot>() != null;
                     if (!planted) return false;
                 }
                 return true;
@@ -1558,7 +1558,7 @@ namespace BlueCollarTrolls
         {
             if (m_target == null) return;
 
-            bool isFarming = (Kind == TrolwardKind.Farming);
+            bool isFarming = (Kind == TrolwardKind.Farming || Kind == TrolwardKind.Gradener);
             bool isResource = (Kind == TrolwardKind.Lumber || Kind == TrolwardKind.Mining || Kind == TrolwardKind.Apiary);
 
             Vector3 aim = isFarming ? GetFarmingAim() : (isResource ? m_target.transform.position : GetTargetAim());
@@ -1624,6 +1624,7 @@ namespace BlueCollarTrolls
                     if (rock != null) { rock.Damage(mineHit); return; }
                     break;
 
+                case TrolwardKind.Gradener:
                 case TrolwardKind.Farming:
                     if (m_farmingIsPlanting && m_farmingPlot != null && m_farmingSlot >= 0)
                     {
@@ -3240,7 +3241,7 @@ namespace BlueCollarTrolls
                 + item.m_variant.ToString(CultureInfo.InvariantCulture));
         }
 
-        private static string PrefabNameOf(ItemDrop.ItemData item)
+        internal static string PrefabNameOf(ItemDrop.ItemData item)
         {
             if (item == null || item.m_dropPrefab == null) return "";
             return Utils.GetPrefabName(item.m_dropPrefab);

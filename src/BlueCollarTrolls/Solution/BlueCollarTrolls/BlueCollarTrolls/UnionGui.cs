@@ -410,10 +410,10 @@ public class UnionGui : MonoBehaviour
             string costStr = (seat.WorkerLevel == 1) ? "200 Coins" : "500 Coins";
             if (GUILayout.Button($"Upgrade this troll to Tier {seat.WorkerLevel + 1} (Cost: {costStr})", GUILayout.Height(26f)))
             {
-                int coins = Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory().CountItems("Coins") : 0;
+                int coins = Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory().CountItems(EarlQuests.SharedName("Coins")) : 0;
                 if (coins >= upgradeCost)
                 {
-                    Player.m_localPlayer.GetInventory().RemoveItem("Coins", upgradeCost);
+                    Player.m_localPlayer.GetInventory().RemoveItem(EarlQuests.SharedName("Coins"), upgradeCost);
                     seat.WorkerLevel++;
                     Player.m_localPlayer.Message(MessageHud.MessageType.Center, $"{seat.WorkerName} promoted to Tier {seat.WorkerLevel}!");
                 }

@@ -1,0 +1,58 @@
+// One loaded world per test process, as the game has one: the plug-in keeps static state.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BlueCollarTrolls;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BlueCollarTrolls.Tests;
+
+internal static class TestWorld
+{
+    private static bool s_started;
+    private static readonly List<GameObject> s_placed = new List<GameObject>();
+
+    // Config written before the plug-in loads, so its clamps and migrations have something to do.
+    internal const string PresetConfig = "[General]\nTrollScale = 5\n\n[Sorting]\nRange = 30\n";
+
+    public static string ConfigFile => Path.Combine(Paths.ConfigPath, BlueCollarTrollsPlugin.PluginGUID + ".cfg");
+
+    public static void Ensure()
+    {
+        if (s_started) return;
+        s_started = true;
+        string folder = Path.Combine(Path.GetTempPath(), "bct-tests-" + Environment.ProcessId);
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        Host.World.Start(folder, () => File.WriteAllText(ConfigFile, PresetConfig));
+        PlayerLoop.Run(2f);
+    }
+
+    public static GameObject Place(string prefab, Vector3 position)
+    {
+        Ensure();
+        GameObject source = ZNetScene.instance.GetPrefab(prefab);
+        Assert.NotNull(source);
+        GameObject go = UnityEngine.Object.Instantiate(source, position, Quaternion.identity);
+        s_placed.Add(go);
+        return go;
+    }
+
+    // Removes what the last test placed and the drops lying around.
+    public static void Clear()
+    {
+        foreach (GameObject go in s_placed)
+        {
+            if (go != null) ZNetScene.instance.Destroy(go);
+        }
+        s_placed.Clear();
+        foreach (ItemDrop drop in UnityEngine.Object.FindObjectsOfType<ItemDrop>())
+        {
+            ZNetScene.instance.Destroy(drop.gameObject);
+        }
+        PlayerLoop.Frame();
+    }
+}
