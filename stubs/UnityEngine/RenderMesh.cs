@@ -114,27 +114,4 @@ public class Mesh : Object
         }
         m_tangents = result;
     }
-
-    // the engine's built-in unit cube (for GameObject.CreatePrimitive): 24 vertices, 12 triangles
-    internal static Mesh CreateCube()
-    {
-        var verts = new List<Vector3>();
-        var uvs = new List<Vector2>();
-        var tris = new List<int>();
-        foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back })
-        {
-            Vector3 u = n.y != 0f ? Vector3.forward : Vector3.up, v = Vector3.Cross(u, n);
-            int o = verts.Count;
-            verts.AddRange(new[] { (n - u - v) * 0.5f, (n - u + v) * 0.5f, (n + u + v) * 0.5f, (n + u - v) * 0.5f });
-            uvs.AddRange(new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) });
-            tris.AddRange(new[] { o, o + 1, o + 2, o, o + 2, o + 3 });
-        }
-        var mesh = new Mesh { name = "Cube" };
-        mesh.SetVertices(verts);
-        mesh.SetUVs(0, uvs);
-        mesh.SetTriangles(tris, 0);
-        mesh.RecalculateNormals();
-        mesh.RecalculateTangents();
-        return mesh;
-    }
 }

@@ -105,7 +105,6 @@ public class ItemDrop : MonoBehaviour
 
         public Sprite GetIcon() => m_shared.m_icons != null && m_variant >= 0 && m_variant < m_shared.m_icons.Length ? m_shared.m_icons[m_variant] : null;
         public HitData.DamageTypes GetDamage() => m_shared.m_damages;
-        public int GetMaxStackSize() => m_shared.m_maxStackSize;
 
         public bool IsEquipable()
         {
@@ -128,16 +127,11 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
-            public float m_weight = 1f;
-            public int m_value;
-            public bool m_teleportable = true;
             public float m_maxDurability = 100f;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
-            public float m_foodRegen;
             public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public Skills.SkillType m_skillType;

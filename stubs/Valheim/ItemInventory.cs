@@ -6,18 +6,12 @@ using UnityEngine;
 public class Inventory
 {
     public Action m_onChanged;
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new();
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
-    public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int GetEmptySlots() => Math.Max(0, m_width * m_height - m_inventory.Count);
     public void Changed() => m_onChanged?.Invoke();

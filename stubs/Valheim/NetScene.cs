@@ -47,16 +47,11 @@ public static class Utils
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    private static readonly DateTime s_epoch = new DateTime(2024, 1, 1, 6, 0, 0, DateTimeKind.Utc);
     private bool m_isServer = true;   // the stand-in host is always the server
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool IsServer() => m_isServer;
-    public static long GetUID() => ZDOMan.GetSessionID();
-    // World time follows the frame clock.
-    public double GetTimeSeconds() => Time.time;
-    public DateTime GetTime() => s_epoch.AddSeconds(Time.time);
 }
 
 public class ZNetView : MonoBehaviour
@@ -74,7 +69,6 @@ public class ZNetView : MonoBehaviour
         m_woke = true;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
         m_zdo.Persistent = m_persistent;
-        m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -105,9 +99,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 

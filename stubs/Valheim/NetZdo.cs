@@ -32,7 +32,6 @@ public class ZDO
     private long m_owner;
     private int m_prefab;
     private Vector3 m_position;
-    private Quaternion m_rotation = Quaternion.identity;
     private bool m_valid = true;
     private readonly Dictionary<int, object> m_values = new();
 
@@ -41,19 +40,14 @@ public class ZDO
     public bool IsValid() => m_valid;
     internal void Invalidate() => m_valid = false;
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     private T Get<T>(int hash, T def) => m_values.TryGetValue(hash, out object v) && v is T t ? t : def;
-    public bool RemoveValue(int hash) => m_values.Remove(hash);
 
     public void Set(int hash, int value, bool okForNotOwner = false) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;

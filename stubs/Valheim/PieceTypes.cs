@@ -15,7 +15,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 
@@ -51,14 +50,12 @@ public class Piece : MonoBehaviour
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
-    public void SetCreator(long uid) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
 }
 
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new();
-    public bool m_useCategories = true;
     public List<Piece.PieceCategory> m_categories = new();
     public List<string> m_categoryLabels = new();
 }

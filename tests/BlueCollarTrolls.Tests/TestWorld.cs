@@ -16,8 +16,19 @@ internal static class TestWorld
     private static bool s_started;
     private static readonly List<GameObject> s_placed = new List<GameObject>();
 
-    // Config written before the plug-in loads, so its clamps and migrations have something to do.
-    internal const string PresetConfig = "[General]\nTrollScale = 5\n\n[Sorting]\nRange = 30\n";
+    // Config written before the plug-in loads, so its clamps and migrations have something to do;
+    // the dashboard gets a free port so test runs and a running host don't collide.
+    internal static readonly int WebPort = FreePort();
+    internal static string PresetConfig => "[General]\nTrollScale = 5\nWebPort = " + WebPort + "\n\n[Sorting]\nRange = 30\n";
+
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     public static string ConfigFile => Path.Combine(Paths.ConfigPath, BlueCollarTrollsPlugin.PluginGUID + ".cfg");
 
