@@ -25,4 +25,21 @@ public class PluginLoadTests
         Assert.Equal(Vector3.zero, body.linearVelocity);
         Object.Destroy(go);
     }
+
+    [Fact]
+    public void Load_attaches_union_gui_binds_hub_tabs_writes_lines_and_starts_dashboard()
+    {
+        Assert.NotNull(Host.World.Plugin.GetComponent<UnionGui>());
+        Assert.True(File.Exists(Path.Combine(BepInEx.Paths.PluginPath, "BlueCollarTrolls", "troll_lines.json")));
+        using (var http = new System.Net.Http.HttpClient())
+            Assert.Contains("\"hudRange\"", http.GetStringAsync($"http://127.0.0.1:{TestWorld.WebPort}/hud/state").Result);
+        try
+        {
+            Assert.True(ELVOTIAHub.HallBoard.Open("earl"));
+            PlayerLoop.Frame();
+            Assert.Contains("Blue Collar", PlayerLoop.Drawn);
+            Assert.Contains("Earl", PlayerLoop.Drawn);
+        }
+        finally { ELVOTIAHub.HallBoard.Close(); }
+    }
 }
