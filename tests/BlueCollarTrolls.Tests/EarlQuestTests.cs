@@ -90,9 +90,9 @@ public class EarlQuestTests : IDisposable
     [Fact]
     public void Turning_in_short_keeps_the_goods_and_a_full_pack_gets_the_coins_at_the_feet()
     {
-        IReadOnlyList<string> board = OpenBoard(710002L, -1560f);
+        OpenBoard(710002L, -1560f);
         Give("Blueberries", 49); Give("Honey", 20); Give("RawMeat", 15);
-        board = Do("Turn in");
+        IReadOnlyList<string> board = Do("Turn in");
         Assert.Contains("Earl squints at the pile. You are short.", board);
         Assert.Equal((49, 20, 15), (Count("Blueberries"), Count("Honey"), Count("RawMeat")));
         Assert.DoesNotContain("Receive rewards", board);
