@@ -50,11 +50,14 @@ public class Player : Humanoid
     public List<string> Messages = new List<string>();   // stand-in: every Message shown to this player
     public bool LastTakeInput { get; private set; }   // stand-in: what TakeInput answered this frame
     private HashSet<string> m_knownRecipes = new HashSet<string>();
+    private HashSet<string> m_knownMaterial = new HashSet<string>();
+    private float m_knownTimer;
 
     protected override void Awake()
     {
         base.Awake();
         m_knownRecipes = new HashSet<string>();
+        m_knownMaterial = new HashSet<string>();
         Messages = new List<string>();
         if (m_playerID == 0L) m_playerID = 1000000L + (m_playerName.GetStableHashCode() & 0x7fffffff);
     }
@@ -70,6 +73,28 @@ public class Player : Humanoid
         if (piece != null) m_knownRecipes.Add(piece.m_name);
     }
 
+    // As the game: items once carried become known materials; a piece of a carried tool's table
+    // is learned once all its resources are known.
+    private void UpdateKnownRecipesList()
+    {
+        var tables = new List<PieceTable>();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+        {
+            m_knownMaterial.Add(item.m_shared.m_name);
+            if (item.m_shared.m_buildPieces != null) tables.Add(item.m_shared.m_buildPieces);
+        }
+        foreach (PieceTable table in tables)
+            foreach (GameObject go in table.m_pieces)
+            {
+                Piece piece = go != null ? go.GetComponent<Piece>() : null;
+                if (piece == null || !piece.m_enabled || m_knownRecipes.Contains(piece.m_name)) continue;
+                bool known = true;
+                foreach (Piece.Requirement req in piece.m_resources)
+                    if (req.m_resItem != null && !m_knownMaterial.Contains(req.m_resItem.m_itemData.m_shared.m_name)) known = false;
+                if (known) AddKnownPiece(piece);
+            }
+    }
+
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         Messages.Add(msg);
@@ -80,6 +105,7 @@ public class Player : Humanoid
     private void Update()
     {
         if (this != m_localPlayer) return;
+        if ((m_knownTimer -= Time.deltaTime) <= 0f) { m_knownTimer = 1f; UpdateKnownRecipesList(); }
         LastTakeInput = TakeInput();
         if (!LastTakeInput || m_hovering == null || !ZInput.GetButtonDown("Use")) return;
         Interactable target = m_hovering.GetComponentInParent<Interactable>();

@@ -17,6 +17,14 @@ public class BuildPiecesTests
             Assert.NotNull(ZNetScene.instance.GetPrefab(name));
 
         PieceTable hammer = PieceManager.Instance.GetPieceTable("Hammer");
+        // The plug-in unlocks its pieces; the collector stake is learned as the game does, from a carried
+        // Hammer and known Wood.
+        Inventory pack = Player.m_localPlayer.GetInventory();
+        pack.AddItem(ObjectDB.instance.GetItemPrefab("Hammer"), 1);
+        pack.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 1);
+        PlayerLoop.Run(1.5f);
+        pack.RemoveItem("$item_hammer", 1);
+        pack.RemoveItem("$item_wood", 1);
         var costs = new (string prefab, string cost)[]
         {
             ("BCT_UnionHall", "10 Stone"), ("BCT_FarmPlot4x4", "4 Wood, 2 Stone"), ("BCT_FarmPlot8x8", "8 Wood, 4 Stone"),
@@ -30,8 +38,7 @@ public class BuildPiecesTests
             Piece piece = go.GetComponent<Piece>();
             Assert.Equal("DFG", hammer.m_categoryLabels[hammer.m_categories.IndexOf(piece.m_category)]);
             Assert.Equal(cost, string.Join(", ", piece.m_resources.Select(r => r.m_amount + " " + r.m_resItem.name)));
-            // The plug-in unlocks all but the collector stake, which the game learns from its Wood cost.
-            if (prefab != "BCT_CollectorStake") Assert.True(Player.m_localPlayer.IsRecipeKnown(piece.m_name), prefab);
+            Assert.True(Player.m_localPlayer.IsRecipeKnown(piece.m_name), prefab);
         }
 
         try
