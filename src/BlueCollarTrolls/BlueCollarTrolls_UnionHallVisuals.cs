@@ -50,15 +50,14 @@ namespace BlueCollarTrolls
             EnsureModelLoaded();
             if (s_cachedMesh == null) return false;
 
-            // Hide vanilla ward visuals (floating candles/aura) so the Union Hall model is the star of the show
-            HideVanillaWardVisuals(wardObj);
-
             var holder = new GameObject("UnionHallVisual");
             holder.transform.SetParent(wardObj.transform, false);
             holder.transform.localPosition = Vector3.zero;
             holder.transform.localRotation = Quaternion.identity;
             holder.transform.localScale = Vector3.one * DefaultScale;
             holder.layer = wardObj.layer;
+            // Hide vanilla ward visuals (floating candles/aura) so the Union Hall model is the star of the show
+            HideVanillaWardVisuals(wardObj);
 
             var mf = holder.AddComponent<MeshFilter>();
             mf.sharedMesh = s_cachedMesh;
