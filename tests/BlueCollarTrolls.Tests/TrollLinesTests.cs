@@ -32,7 +32,7 @@ public class TrollLinesTests : IDisposable
         TestWorld.Clear();
     }
 
-    // 16-bit PCM: stereo, 22050 Hz, half a second of a rising ramp.
+    // 16-bit PCM: a ramp rising from full scale negative.
     private static byte[] Wav16(int channels, int rate, int frames)
     {
         var ms = new MemoryStream();
@@ -41,7 +41,7 @@ public class TrollLinesTests : IDisposable
         w.Write("RIFF".ToCharArray()); w.Write(36 + data); w.Write("WAVEfmt ".ToCharArray());
         w.Write(16); w.Write((short)1); w.Write((short)channels); w.Write(rate); w.Write(rate * channels * 2);
         w.Write((short)(channels * 2)); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(data);
-        for (int i = 0; i < frames * channels; i++) w.Write((short)(i % 2000 * 16));
+        for (int i = 0; i < frames * channels; i++) w.Write((short)(i % 60 * 1000 - 32768));
         return ms.ToArray();
     }
 
@@ -71,7 +71,8 @@ public class TrollLinesTests : IDisposable
         Assert.Equal(0.5f, clip.length, 3);
         var samples = new float[4];
         clip.GetData(samples, 0);
-        Assert.Equal(16 / 32768f, samples[1], 5);
+        Assert.Equal(-1f, samples[0], 5);
+        Assert.Equal(-31768 / 32768f, samples[1], 5);
 
         Assert.Null(TrollLines.Clips.Get("bct_broken.wav"));
         Assert.Equal(1, TrollLines.Clips.Failed);
