@@ -354,7 +354,7 @@ namespace BlueCollarTrolls
                 }
 
                 Plant plant = col.GetComponentInParent<Plant>() ?? col.GetComponentInChildren<Plant>();
-                if (plant != null)
+                if (plant != null || pickable != null)
                 {
                     // Treat any plant as occupied so nothing is replanted over it.
                     target = plant;
