@@ -2,11 +2,13 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// The AI idles here; the plug-in drives its workers itself. Aggravation is kept in the ZDO.
+// The AI idles here unless aggravated; then it closes in on the nearest enemy it sees (blows are left to its callers).
+// Aggravation is kept in the ZDO.
 public class BaseAI : MonoBehaviour
 {
     public enum AggravatedReason { Damage, Building, Theif }
 
+    public float m_viewRange = 30f;
     public EffectList m_idleSound = new EffectList();
     protected Character m_character;
     protected ZNetView m_nview;
@@ -25,6 +27,34 @@ public class BaseAI : MonoBehaviour
     {
         m_aggravated = aggro;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("aggravated", aggro);
+    }
+
+    private void FixedUpdate()
+    {
+        if (m_character == null || m_character.IsDead() || !IsAggravated()) return;
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        Character target = null;
+        float best = m_viewRange;
+        foreach (Character other in FindObjectsOfType<Character>())
+        {
+            float d = Vector3.Distance(other.transform.position, transform.position);
+            if (d < best && IsEnemy(m_character, other)) { best = d; target = other; }
+        }
+        Vector3 dir = target != null && best > 2f ? target.transform.position - transform.position : Vector3.zero;
+        dir.y = 0f;
+        m_character.SetRun(true);
+        m_character.SetMoveDir(dir.normalized);
+        if (target != null) m_character.SetLookDir(target.transform.position - transform.position);
+    }
+
+    // Players and tamed creatures against the rest; animals are nobody's enemy.
+    private static bool IsEnemy(Character a, Character b)
+    {
+        if (a == b || b.IsDead() || b.m_aiSkipTarget) return false;
+        if (a.GetFaction() == Character.Faction.AnimalsVeg || b.GetFaction() == Character.Faction.AnimalsVeg) return false;
+        bool aFriend = a.GetFaction() == Character.Faction.Players || a.IsTamed();
+        bool bFriend = b.GetFaction() == Character.Faction.Players || b.IsTamed();
+        return aFriend != bFriend;
     }
 
     public void SetHuntPlayer(bool hunt) { m_huntPlayer = hunt; }
