@@ -2298,7 +2298,7 @@ namespace BlueCollarTrolls
             if (m_working && m_target != null && Kind != TrolwardKind.Sorting)
             {
                 if (Kind == TrolwardKind.Farming || Kind == TrolwardKind.Gradener) { m_trollAim = GetFarmingAim(); return; }
-                if (Kind == TrolwardKind.Lumber || Kind == TrolwardKind.Mining) { m_trollAim = m_target.transform.position; return; }
+                if (Kind == TrolwardKind.Lumber || Kind == TrolwardKind.Mining || Kind == TrolwardKind.Apiary) { m_trollAim = m_target.transform.position; return; }
                 m_trollAim = GetTargetAim();
                 return;
             }
