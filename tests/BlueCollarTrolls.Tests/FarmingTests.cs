@@ -49,7 +49,7 @@ public class FarmingTests
         {
             Inventory box = Hall(new Vector3(-1000f, 0f, 300f), TrolwardKind.Farming);
             FarmPlot plot = Plot("BCT_FarmPlot4x4", new Vector3(-1008f, 0f, 300f), (int)FarmPlot.CropType.Carrot);
-            Pickable wild = TestWorld.Place("Pickable_Carrot", new Vector3(-994f, 0f, 300f)).GetComponent<Pickable>();
+            Pickable wild = TestWorld.Place("RaspberryBush", new Vector3(-994f, 0f, 300f)).GetComponent<Pickable>();
             PlayerLoop.Run(30f, 0.25f);
             plot.GetPlotCounts(out int empty, out int growing, out _);
             Assert.Equal((0, 9), (empty, growing));
