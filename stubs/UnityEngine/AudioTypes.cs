@@ -50,13 +50,7 @@ namespace UnityEngine
     {
         public static readonly List<AudioClip> Played = new();   // stand-in: every clip any source started, in order
 
-        private bool m_playing;
-        private float m_started;
-
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
@@ -64,21 +58,12 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        // playing until the clip's length (at this pitch) has passed in game time, or for good when looping
-        public bool isPlaying =>
-            m_playing && clip != null && (loop || Time.time - m_started < clip.length / Math.Max(Math.Abs(pitch), 1e-3f));
-
         public void Play()
         {
             if (clip == null) return;
-            m_playing = true;
-            m_started = Time.time;
             Played.Add(clip);
         }
 
-        public void Stop() => m_playing = false;
-
         private void OnEnable() { if (playOnAwake) Play(); }
-        private void OnDisable() => Stop();
     }
 }

@@ -13,13 +13,9 @@ public class Component : Object
 
     public GameObject gameObject => m_go;
     public Transform transform => m_go?.transform;
-    public string tag { get => m_go.tag; set => m_go.tag = value; }
-    public bool CompareTag(string t) => m_go.tag == t;
 
     public T GetComponent<T>() => m_go.GetComponent<T>();
-    public Component GetComponent(Type type) => m_go.GetComponent(type);
     public Component GetComponent(string type) => m_go.GetComponent(type);
-    public T[] GetComponents<T>() => m_go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_go.GetComponentInParent<T>(includeInactive);
@@ -33,7 +29,6 @@ public class Behaviour : Component
         get => m_enabled;
         set { if (m_enabled == value) return; m_enabled = value; Lifecycle.Sync(this); }
     }
-    public bool isActiveAndEnabled => m_enableSent;
 }
 
 public class MonoBehaviour : Behaviour
@@ -55,7 +50,6 @@ public class MonoBehaviour : Behaviour
         c.Step();
         return c;
     }
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
     public void StopAllCoroutines()
     {
         if (m_routines == null) return;

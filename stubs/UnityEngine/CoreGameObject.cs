@@ -13,7 +13,6 @@ namespace UnityEngine
         internal bool m_activeSelf = true, m_dying;
         private readonly Transform m_transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             m_name = name;
@@ -21,16 +20,10 @@ namespace UnityEngine
             m_components.Add(m_transform);
             s_gameObjects.Add(this);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public Scene scene => m_destroyed ? default : new Scene { m_handle = 1 };
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy =>
@@ -60,11 +53,6 @@ namespace UnityEngine
         {
             foreach (var c in m_components) if (c is T t && !c.m_destroyed) return t;
             return default;
-        }
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in m_components) if (type.IsInstanceOfType(c) && !c.m_destroyed) return c;
-            return null;
         }
         // by class name (a base class name matches too)
         public Component GetComponent(string type)
@@ -164,8 +152,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal int m_handle;
-        public int handle => m_handle;
-        public string name => m_handle != 0 ? "main" : null;
         public bool IsValid() => m_handle != 0;
     }
 }

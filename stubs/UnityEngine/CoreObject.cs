@@ -57,14 +57,9 @@ public class Object
         return o;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, false, null, default);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false, null, default);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-        Cloner.Clone(original, parent, worldPositionStays, null, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         Cloner.Clone(original, null, false, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        Cloner.Clone(original, parent, false, position, rotation);
 
     // takes effect at the end of the frame (or once t more seconds of game time have passed)
     public static void Destroy(Object obj) => Destroy(obj, 0f);

@@ -15,7 +15,6 @@ public class Transform : Component
     public Vector3 localPosition { get => m_pos; set => m_pos = value; }
     public Quaternion localRotation { get => m_rot; set => m_rot = value; }
     public Vector3 localScale { get => m_scale; set => m_scale = value; }
-    public Vector3 localEulerAngles { get => m_rot.eulerAngles; set => m_rot = Quaternion.Euler(value); }
 
     public Vector3 position
     {
@@ -49,7 +48,6 @@ public class Transform : Component
         return new Vector3(Div(v.x, m_scale.x), Div(v.y, m_scale.y), Div(v.z, m_scale.z));
     }
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
     public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)

@@ -63,7 +63,6 @@ public class GUISkin
     public GUIStyle box { get; set; } = new() { alignment = TextAnchor.UpperCenter, wordWrap = true };
     public GUIStyle button { get; set; } = new() { alignment = TextAnchor.MiddleCenter };
     public GUIStyle label { get; set; } = new() { wordWrap = true };
-    public GUIStyle textField { get; set; } = new() { clipping = TextClipping.Clip };
 }
 
 public static class GUIUtility

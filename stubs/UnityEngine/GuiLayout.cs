@@ -102,7 +102,6 @@ public static class GUILayout
     public static void FlexibleSpace() { }
     public static void BeginHorizontal(params GUILayoutOption[] options) => GUILayoutUtility.Begin(true, options);
     public static void EndHorizontal() => GUILayoutUtility.End();
-    public static void BeginVertical(params GUILayoutOption[] options) => GUILayoutUtility.Begin(false, options);
     public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.Begin(false, options);
     public static void EndVertical() => GUILayoutUtility.End();
     public static void BeginArea(Rect screenRect) => GUILayoutUtility.BeginArea(screenRect);

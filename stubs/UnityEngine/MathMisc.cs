@@ -7,11 +7,9 @@ namespace UnityEngine;
 public static class Mathf
 {
     public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI;
-    public const float Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
+    public const float NegativeInfinity = float.NegativeInfinity;
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
@@ -19,7 +17,6 @@ public static class Mathf
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float Sin(float f) => MathF.Sin(f);
-    public static float Cos(float f) => MathF.Cos(f);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Exp(float p) => MathF.Exp(p);
     public static float Round(float f) => MathF.Round(f);
@@ -63,25 +60,12 @@ public struct Bounds : IEquatable<Bounds>
     private Vector3 m_center, m_extents;
     public Bounds(Vector3 center, Vector3 size) { m_center = center; m_extents = size * 0.5f; }
     public Vector3 center { get => m_center; set => m_center = value; }
-    public Vector3 extents { get => m_extents; set => m_extents = value; }
     public Vector3 size { get => m_extents * 2f; set => m_extents = value * 0.5f; }
     public Vector3 min { get => m_center - m_extents; set => SetMinMax(value, max); }
     public Vector3 max { get => m_center + m_extents; set => SetMinMax(min, value); }
     public void SetMinMax(Vector3 min, Vector3 max) { m_extents = (max - min) * 0.5f; m_center = min + m_extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public bool Contains(Vector3 p)
-    {
-        Vector3 lo = min, hi = max;
-        return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-    }
-    public bool Intersects(Bounds b)
-    {
-        Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-        return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-    }
-    public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
-    public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
     public static bool operator ==(Bounds a, Bounds b) => a.m_center == b.m_center && a.m_extents == b.m_extents;
     public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds o) => m_center.Equals(o.m_center) && m_extents.Equals(o.m_extents);
@@ -94,19 +78,12 @@ public struct Rect : IEquatable<Rect>
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public static Rect zero => new(0f, 0f, 0f, 0f);
     public float xMin { get => x; set { float xm = xMax; x = value; width = xm - x; } }
     public float yMin { get => y; set { float ym = yMax; y = value; height = ym - y; } }
     public float xMax { get => x + width; set => width = value - x; }
     public float yMax { get => y + height; set => height = value - y; }
-    public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
-    public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
-    public Vector2 center => new(x + width * 0.5f, y + height * 0.5f);
     public bool Contains(Vector2 p) =>
         p.x >= MathF.Min(xMin, xMax) && p.x < MathF.Max(xMin, xMax) && p.y >= MathF.Min(yMin, yMax) && p.y < MathF.Max(yMin, yMax);
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
     public bool Equals(Rect o) => x.Equals(o.x) && y.Equals(o.y) && width.Equals(o.width) && height.Equals(o.height);
     public override bool Equals(object o) => o is Rect r && Equals(r);
     public override int GetHashCode() => HashCode.Combine(x, y, width, height);
@@ -120,25 +97,7 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1f, 1f, 1f, 1f);
-    public static Color black => new(0f, 0f, 0f, 1f);
-    public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f, 1f);
-    public static Color green => new(0f, 1f, 0f, 1f);
-    public static Color blue => new(0f, 0f, 1f, 1f);
-    public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
-    public static Color grey => gray;
-    public static Color Lerp(Color x, Color y, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-    }
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float f) => new(x.r * f, x.g * f, x.b * f, x.a * f);
-    public static Color operator *(float f, Color x) => x * f;
-    public static Color operator /(Color x, float f) => new(x.r / f, x.g / f, x.b / f, x.a / f);
     public static bool operator ==(Color x, Color y) =>
         (x.r - y.r) * (x.r - y.r) + (x.g - y.g) * (x.g - y.g) + (x.b - y.b) * (x.b - y.b) + (x.a - y.a) * (x.a - y.a) < 9.99999944E-11f;
     public static bool operator !=(Color x, Color y) => !(x == y);
@@ -151,7 +110,6 @@ public struct Color : IEquatable<Color>
 public static class Random
 {
     private static System.Random s_rng = new();
-    public static void InitState(int seed) => s_rng = new System.Random(seed);
     public static float value => (float)s_rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => max <= min ? min : s_rng.Next(min, max);

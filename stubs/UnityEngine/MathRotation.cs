@@ -46,11 +46,6 @@ public struct Quaternion : IEquatable<Quaternion>
     }
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-        return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
 
     public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
     {
@@ -135,8 +130,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
     // declared column by column so that this[i] is field i (index = row + column * 4)
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
-    public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-    public static Matrix4x4 zero => new();
 
     [UnscopedRef]
     private ref float At(int i)
@@ -164,12 +157,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return MultiplyPoint3x4(p) / w;
-    }
-
     public Vector3 MultiplyVector(Vector3 v) => new(
         m00 * v.x + m01 * v.y + m02 * v.z,
         m10 * v.x + m11 * v.y + m12 * v.z,
@@ -184,8 +171,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return r;
     }
 
-    public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-    public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
     public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (!this[i].Equals(o[i])) return false; return true; }
     public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
     public override int GetHashCode() => HashCode.Combine(m00, m11, m22, m33, m03, m13, m23);

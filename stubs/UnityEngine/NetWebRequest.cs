@@ -15,16 +15,13 @@ namespace UnityEngine.Networking
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler)
         {
             this.url = url;
-            this.method = method;
             this.downloadHandler = downloadHandler;
         }
 
         public string url { get; set; }
-        public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone => result != Result.InProgress;
 
         // reads the file now, so the returned operation is already done
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -47,7 +44,7 @@ namespace UnityEngine.Networking
             return Done();
         }
 
-        private UnityWebRequestAsyncOperation Done() => new() { webRequest = this, isDone = true };
+        private UnityWebRequestAsyncOperation Done() => new() { isDone = true };
         private void Finish(Result r, string err) { result = r; error = err; }
 
         private static string LocalPath(string url)
@@ -66,7 +63,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class DownloadHandler : IDisposable

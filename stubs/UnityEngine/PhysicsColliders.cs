@@ -117,15 +117,9 @@ public class Rigidbody : Component
         get => m_velocity;
         [MethodImpl(MethodImplOptions.NoInlining)] set => m_velocity = value;
     }
-    public Vector3 angularVelocity { get; set; }
     public bool isKinematic { get; set; }
     public bool useGravity { get; set; } = true;
     public bool detectCollisions { get; set; } = true;
-    public float mass { get; set; } = 1f;
-    public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-    public void MovePosition(Vector3 position) => transform.position = position;
-    public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
 
     // the frame loop moves non-kinematic bodies by their velocity (no gravity: there is no collision response to stop a fall)
     internal void Integrate(float dt) { if (!isKinematic) transform.position += m_velocity * dt; }

@@ -9,10 +9,6 @@ public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 public struct RaycastHit
 {
     public Vector3 point { get; set; }
-    public Vector3 normal { get; set; }
-    public float distance { get; set; }
-    public Collider collider { get; set; }
-    public Transform transform => collider?.transform;
 }
 
 public static class Physics
@@ -82,11 +78,9 @@ public static class Physics
                 exit = MathF.Min(exit, b);
             }
             if (miss || axis < 0 || enter > exit || enter < 0f || enter > best) continue;
-            var n = new float[3];
-            n[axis] = d[axis] > 0f ? -1f : 1f;
             best = enter;
             found = true;
-            hitInfo = new RaycastHit { point = origin + dir * enter, normal = new Vector3(n[0], n[1], n[2]), distance = enter, collider = c };
+            hitInfo = new RaycastHit { point = origin + dir * enter };
         }
         return found;
     }
@@ -103,13 +97,7 @@ public struct LayerMask
         Array.Copy(table, s_names, table.Length);
     }
 
-    private int m_mask;
-    public int value { get => m_mask; set => m_mask = value; }
-    public static implicit operator int(LayerMask mask) => mask.m_mask;
-    public static implicit operator LayerMask(int mask) => new LayerMask { m_mask = mask };
-
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
     public static int GetMask(params string[] layerNames)
     {
         int mask = 0;

@@ -7,7 +7,6 @@ namespace UnityEngine;
 public class Renderer : Component
 {
     private Material[] m_materials = Array.Empty<Material>();
-    private bool m_ownsInstances;
 
     public bool enabled { get; set; } = true;
     public bool receiveShadows { get; set; } = true;
@@ -17,7 +16,7 @@ public class Renderer : Component
     public Material[] sharedMaterials
     {
         get => (Material[])m_materials.Clone();
-        set { m_materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); m_ownsInstances = false; }
+        set { m_materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); }
     }
     public Material sharedMaterial
     {
@@ -28,28 +27,6 @@ public class Renderer : Component
             m[0] = value;
             sharedMaterials = m;
         }
-    }
-    // the first read makes this renderer its own copies ("name (Instance)"), as the engine does
-    public Material[] materials
-    {
-        get
-        {
-            if (!m_ownsInstances)
-            {
-                var copies = new Material[m_materials.Length];
-                for (int i = 0; i < copies.Length; i++)
-                    if (m_materials[i] != null) copies[i] = new Material(m_materials[i]) { name = m_materials[i].name + " (Instance)" };
-                m_materials = copies;
-                m_ownsInstances = true;
-            }
-            return (Material[])m_materials.Clone();
-        }
-        set => sharedMaterials = value;
-    }
-    public Material material
-    {
-        get { var m = materials; return m.Length > 0 ? m[0] : null; }
-        set => sharedMaterial = value;
     }
 
     protected virtual Mesh RenderedMesh() { var f = GetComponent<MeshFilter>(); return f != null ? f.sharedMesh : null; }
@@ -80,33 +57,13 @@ public class SkinnedMeshRenderer : Renderer
 
 public class MeshFilter : Component
 {
-    private bool m_ownsMesh;
     private Mesh m_mesh;
-    public Mesh sharedMesh { get => m_mesh; set { m_mesh = value; m_ownsMesh = false; } }
-    // the first read gives this filter its own copy of the shared mesh, as the engine does
-    public Mesh mesh
-    {
-        get
-        {
-            if (m_mesh != null && !m_ownsMesh)
-            {
-                Mesh s = m_mesh;
-                m_mesh = new Mesh { name = s.name + " Instance", indexFormat = s.indexFormat, vertices = s.vertices, normals = s.normals, tangents = s.tangents, colors = s.colors, uv = s.uv, uv2 = s.uv2 };
-                for (int i = 0; i < s.subMeshCount; i++) m_mesh.SetTriangles(new System.Collections.Generic.List<int>(s.GetTriangles(i)), i);
-                m_mesh.bounds = s.bounds;
-                m_ownsMesh = true;
-            }
-            return m_mesh;
-        }
-        set => sharedMesh = value;
-    }
+    public Mesh sharedMesh { get => m_mesh; set => m_mesh = value; }
 }
 
 public class Light : Behaviour
 {
     public float intensity { get; set; } = 1f;
-    public Color color { get; set; } = Color.white;
-    public float range { get; set; } = 10f;
 }
 
 public class LODGroup : Behaviour { }

@@ -68,16 +68,13 @@ public class Material : Object
     public void SetColor(string name, Color value) => m_props[name] = value;
     public Color GetColor(string name) => Get(name, new Color(0f, 0f, 0f, 0f));
     public void SetFloat(string name, float value) => m_props[name] = value;
-    public float GetFloat(string name) => Get(name, 0f);
     public void SetInt(string name, int value) => m_props[name] = (float)value;
-    public int GetInt(string name) => (int)GetFloat(name);
     public void SetTexture(string name, Texture value) => m_props[name] = value;
     public Texture GetTexture(string name) => Get<Texture>(name, null);
 
     public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value ?? Array.Empty<string>()); }
     public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
     public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 
     public void CopyPropertiesFromMaterial(Material other)
     {

@@ -18,8 +18,7 @@ public class Mesh : Object
 
     public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
     public Bounds bounds { get; set; }
-    public bool isDynamic { get; private set; }
-    public void MarkDynamic() => isDynamic = true;
+    public void MarkDynamic() { }   // a hint for the renderer; nothing to do here
 
     public int vertexCount => m_vertices.Length;
     public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = Copy(value); }
@@ -27,17 +26,14 @@ public class Mesh : Object
     public Vector4[] tangents { get => (Vector4[])m_tangents.Clone(); set => m_tangents = Copy(value); }
     public Color[] colors { get => (Color[])m_colors.Clone(); set => m_colors = Copy(value); }
     public Vector2[] uv { get => Copy(m_uvs[0]); set => m_uvs[0] = Copy(value); }
-    public Vector2[] uv2 { get => Copy(m_uvs[1]); set => m_uvs[1] = Copy(value); }
     private static T[] Copy<T>(T[] a) => a == null ? Array.Empty<T>() : (T[])a.Clone();
 
-    public int subMeshCount => m_subMeshes.Count;
     // assigning triangles recalculates the bounds, as in the engine
     public int[] triangles
     {
         get => m_subMeshes.SelectMany(s => s).ToArray();
         set { m_subMeshes.Clear(); m_subMeshes.Add(Checked(value)); RecalculateBounds(); }
     }
-    public int[] GetTriangles(int submesh) => (int[])m_subMeshes[submesh].Clone();
 
     public void SetVertices(List<Vector3> v) => m_vertices = v.ToArray();
     public void SetNormals(List<Vector3> n) => m_normals = n.ToArray();

@@ -24,11 +24,8 @@ public class Texture2D : Texture
         name = "";
         this.width = width;
         this.height = height;
-        format = textureFormat;
         m_pixels = new Color[width * height];
     }
-
-    public TextureFormat format { get; private set; }
 
     // (0, 0) is the bottom-left pixel; out-of-range coordinates wrap or clamp by wrapMode
     private int Index(int x, int y) => Wrap(y, height) * width + Wrap(x, width);
@@ -52,7 +49,6 @@ public class Texture2D : Texture
             }
         width = img.Width;
         height = img.Height;
-        format = TextureFormat.RGBA32;
         m_pixels = px;
         return true;
     }
@@ -71,15 +67,12 @@ public static class ImageConversion
 public class Sprite : Object
 {
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public Vector2 pivot { get; private set; }   // in pixels, as in the engine
-    public float pixelsPerUnit { get; private set; }
 
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
     {
         if (texture == null) throw new ArgumentNullException(nameof(texture));
         if (rect.x < 0f || rect.y < 0f || rect.xMax > texture.width || rect.yMax > texture.height)
             throw new ArgumentException("Could not create sprite: the rect is outside the texture");
-        return new Sprite { name = "", texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+        return new Sprite { name = "", texture = texture };
     }
 }
