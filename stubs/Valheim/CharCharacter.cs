@@ -161,19 +161,11 @@ public class HitData
     public bool m_blockable;
     public bool m_dodgeable;
     public bool m_ranged;
-    public float m_pushForce;
     public ZDOID m_attacker = ZDOID.None;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 
     public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None; }
-
-    public Character GetAttacker()
-    {
-        if (m_attacker.IsNone() || ZNetScene.instance == null) return null;
-        GameObject go = ZNetScene.instance.FindInstance(m_attacker);
-        return go != null ? go.GetComponent<Character>() : null;
-    }
 }
 
 public class Skills : MonoBehaviour

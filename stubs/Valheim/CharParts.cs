@@ -58,7 +58,6 @@ public class BaseAI : MonoBehaviour
     }
 
     public void SetHuntPlayer(bool hunt) { m_huntPlayer = hunt; }
-    public bool HuntPlayer() => m_huntPlayer;
 }
 
 public class MonsterAI : BaseAI

@@ -105,7 +105,6 @@ public static class StandInContent
         s.m_food = health;
         s.m_foodStamina = stamina;
         s.m_foodEitr = eitr;
-        s.m_foodBurnTime = 1200f;
     }
 
     private static ItemDrop.ItemData.SharedData Tool(string name, string shared, IT type, Skills.SkillType skill, int tier, Color color)
@@ -194,7 +193,7 @@ public static class StandInContent
         Chest("piece_chest_wood", "$piece_chestwood", 5, 2, wood, ("Wood", 10));
         Chest("piece_chest", "$piece_chest", 6, 3, new Color(0.5f, 0.35f, 0.2f), ("Wood", 10), ("CopperOre", 2));
         Chest("piece_chest_blackmetal", "$piece_chest_blackmetal", 8, 4, new Color(0.15f, 0.15f, 0.15f), ("Wood", 10), ("CopperOre", 6));
-        PieceOf("sign", "$piece_sign", new Vector3(1f, 0.6f, 0.1f), wood, ("Wood", 1)).AddComponent<Sign>().m_name = "$piece_sign";
+        PieceOf("sign", "$piece_sign", new Vector3(1f, 0.6f, 0.1f), wood, ("Wood", 1)).AddComponent<Sign>();
         PieceOf("piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 1f), wood, ("Wood", 10)).AddComponent<CraftingStation>().m_name = "$piece_workbench";
         PrivateArea ward = PieceOf("piece_ward", "$piece_guardstone", new Vector3(0.6f, 1.6f, 0.6f), new Color(0.4f, 0.6f, 0.9f), ("Wood", 5), ("Stone", 5)).AddComponent<PrivateArea>();
         ward.m_name = "$piece_guardstone";
@@ -239,7 +238,6 @@ public static class StandInContent
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = display;
         Plant plant = go.AddComponent<Plant>();
-        plant.m_name = display;
         plant.m_growTime = growTime;
         plant.m_growTimeMax = growTime * 1.3f;
         plant.m_grownPrefabs = new[] { Get(grown) };
@@ -283,12 +281,10 @@ public static class StandInContent
         tree.m_minToolTier = 0;
         tree.m_dropWhenDestroyed = Drops("Wood", 2, 3);
         Visual(beech, new Vector3(0.8f, 8f, 0.8f), new Color(0.4f, 0.3f, 0.2f));
-        tree.m_trunk = beech.transform.Find("Visual").gameObject;
 
         GameObject rock = Root("Rock_3", "static_solid");
         Box(rock, new Vector3(2f, 1.5f, 2f));
         MineRock5 rock5 = rock.AddComponent<MineRock5>();
-        rock5.m_name = "$piece_rock";
         rock5.m_health = 50f;
         rock5.m_dropItems = Drops("Stone", 3, 5);
         Visual(rock, new Vector3(2f, 1.5f, 2f), new Color(0.5f, 0.5f, 0.5f));
@@ -304,7 +300,6 @@ public static class StandInContent
             Box(area, new Vector3(1.5f, 1.5f, 1.5f));
         }
         MineRock vein = copper.AddComponent<MineRock>();
-        vein.m_name = "$piece_deposit_copper";
         vein.m_health = 30f;
         vein.m_minToolTier = 1;
         vein.m_dropItems = Drops("CopperOre", 1, 2);

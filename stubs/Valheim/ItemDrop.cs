@@ -24,13 +24,6 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public GameObject GetItemPrefab(int hash)
-    {
-        foreach (GameObject item in m_items)
-            if (item != null && item.name.GetStableHashCode() == hash) return item;
-        return null;
-    }
-
     // Every item prefab knows it is its items' drop prefab.
     public void UpdateRegisters()
     {
@@ -131,7 +124,6 @@ public class ItemDrop : MonoBehaviour
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
-            public float m_foodBurnTime;
             public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public Skills.SkillType m_skillType;

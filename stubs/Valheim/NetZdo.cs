@@ -45,7 +45,6 @@ public class ZDO
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
 
     private T Get<T>(int hash, T def) => m_values.TryGetValue(hash, out object v) && v is T t ? t : def;
 
@@ -59,11 +58,9 @@ public class ZDO
     public void Set(int hash, ZDOID value) => m_values[hash] = value;
     public void Set(string name, int value, bool okForNotOwner = false) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
 
     public int GetInt(int hash, int def = 0) => Get(hash, def);
@@ -76,11 +73,9 @@ public class ZDO
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
     public int GetInt(string name, int def = 0) => GetInt(name.GetStableHashCode(), def);
     public float GetFloat(string name, float def = 0f) => GetFloat(name.GetStableHashCode(), def);
-    public long GetLong(string name, long def = 0L) => GetLong(name.GetStableHashCode(), def);
     public bool GetBool(string name, bool def = false) => GetBool(name.GetStableHashCode(), def);
     public string GetString(string name, string def = "") => GetString(name.GetStableHashCode(), def);
     public Vector3 GetVec3(string name, Vector3 def) => GetVec3(name.GetStableHashCode(), def);
-    public Quaternion GetQuaternion(string name, Quaternion def) => GetQuaternion(name.GetStableHashCode(), def);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
 }
 

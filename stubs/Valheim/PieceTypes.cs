@@ -89,7 +89,6 @@ public class WearNTear : MonoBehaviour
 
 public class Sign : MonoBehaviour, Hoverable
 {
-    public string m_name = "Sign";
     public string m_defaultText = "Sign";
     private ZNetView m_nview;
 

@@ -93,7 +93,6 @@ public class StoreGui : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public void Show(Trader trader) => m_trader = trader;
-    public void Hide() => m_trader = null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsVisible() => instance != null && instance.m_trader != null;

@@ -7,7 +7,6 @@ public class Plant : MonoBehaviour
 {
     public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold }
 
-    public string m_name = "Plant";
     public float m_growTime = 10f;
     public float m_growTimeMax = 2000f;
     public GameObject[] m_grownPrefabs = new GameObject[0];

@@ -94,7 +94,6 @@ public class TreeBase : MonoBehaviour
     public float m_health = 30f;
     public int m_minToolTier;
     public DropTable m_dropWhenDestroyed = new DropTable();
-    public GameObject m_trunk;
     public GameObject m_logPrefab;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_destroyedEffect = new EffectList();
@@ -148,7 +147,6 @@ public class TreeLog : MonoBehaviour
 // A rock of separately breakable areas (its child colliders); each area drops when broken, the rock goes with the last.
 public class MineRock : MonoBehaviour
 {
-    public string m_name = "";
     public float m_health = 30f;
     public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();
@@ -199,7 +197,6 @@ public class MineRock : MonoBehaviour
 // A rock broken as a whole.
 public class MineRock5 : MonoBehaviour
 {
-    public string m_name = "";
     public float m_health = 50f;
     public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();
@@ -223,26 +220,5 @@ public class MineRock5 : MonoBehaviour
     }
 }
 
-// Anything that breaks from any damage (stumps, pots, fragments).
-public class Destructible : MonoBehaviour
-{
-    public float m_health = 10f;
-    public int m_minToolTier;
-    public GameObject m_spawnWhenDestroyed;
-    public EffectList m_destroyedEffect = new EffectList();
-    private ZNetView m_nview;
-    private float m_hp;
-    private bool m_gone;
-
-    private void Awake() { m_nview = GetComponent<ZNetView>(); m_hp = m_health; }
-
-    public void Damage(HitData hit)
-    {
-        if (m_gone || hit == null || hit.m_toolTier < m_minToolTier || hit.GetTotalDamage() <= 0f) return;
-        if (!WorldUtil.Wear(m_nview, ref m_hp, "health", hit.GetTotalDamage())) return;
-        m_gone = true;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
-        if (m_spawnWhenDestroyed != null) UnityEngine.Object.Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
-        WorldUtil.Remove(gameObject);
-    }
-}
+// Breakable props; src/ only strips it from its clones, so it carries nothing here.
+public class Destructible : MonoBehaviour { }
