@@ -42,7 +42,7 @@ namespace BepInEx.Configuration
             T value = defaultValue;
             if (m_values.TryGetValue(id, out string text) && TryParse(text, out T parsed)) value = parsed;
             m_notes[id] = description;
-            var entry = new ConfigEntry<T>(this, id, value, defaultValue);
+            var entry = new ConfigEntry<T>(this, id, value);
             m_entries[id] = entry;
             Set(id, value);
             return entry;
@@ -100,15 +100,12 @@ namespace BepInEx.Configuration
         private readonly (string, string) m_id;
         private T m_value;
 
-        internal ConfigEntry(ConfigFile file, (string, string) id, T value, T defaultValue)
+        internal ConfigEntry(ConfigFile file, (string, string) id, T value)
         {
             m_file = file;
             m_id = id;
             m_value = value;
-            DefaultValue = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {
