@@ -54,7 +54,6 @@ public class ZDO
     public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => m_values[hash] = value ?? "";
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
-    public void Set(int hash, Quaternion value) => m_values[hash] = value;
     public void Set(int hash, ZDOID value) => m_values[hash] = value;
     public void Set(string name, int value, bool okForNotOwner = false) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
@@ -69,7 +68,6 @@ public class ZDO
     public bool GetBool(int hash, bool def = false) => Get(hash, def ? 1 : 0) != 0;
     public string GetString(int hash, string def = "") => Get(hash, def);
     public Vector3 GetVec3(int hash, Vector3 def) => Get(hash, def);
-    public Quaternion GetQuaternion(int hash, Quaternion def) => Get(hash, def);
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
     public int GetInt(string name, int def = 0) => GetInt(name.GetStableHashCode(), def);
     public float GetFloat(string name, float def = 0f) => GetFloat(name.GetStableHashCode(), def);
