@@ -57,6 +57,15 @@ internal static class WorldUtil
         return local <= 0f;
     }
 
+    // A whole-object hit: damage from a tool of at least the minimum tier wears its health; at 0 it drops and goes.
+    internal static void Hit(Component self, ZNetView nview, ref float hp, ref bool gone, HitData hit, int minTier, float damage, DropTable drops)
+    {
+        if (gone || hit == null || hit.m_toolTier < minTier || damage <= 0f || !Wear(nview, ref hp, "health", damage)) return;
+        gone = true;
+        Drop(drops, self.transform.position + Vector3.up * 0.5f);
+        Remove(self.gameObject);
+    }
+
     internal static void Remove(GameObject go)
     {
         ZNetView nview = go.GetComponent<ZNetView>();
@@ -94,27 +103,14 @@ public class TreeBase : MonoBehaviour
     public float m_health = 30f;
     public int m_minToolTier;
     public DropTable m_dropWhenDestroyed = new DropTable();
-    public GameObject m_logPrefab;
-    public EffectList m_hitEffect = new EffectList();
-    public EffectList m_destroyedEffect = new EffectList();
     private ZNetView m_nview;
     private float m_hp;
     private bool m_gone;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); m_hp = m_health; }
 
-    // Chop damage from a tool of at least the minimum tier; at 0 health the tree drops its wood (and log) and goes.
-    public void Damage(HitData hit)
-    {
-        if (m_gone || hit == null || hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f) return;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity);
-        if (!WorldUtil.Wear(m_nview, ref m_hp, "health", hit.m_damage.m_chop)) return;
-        m_gone = true;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
-        WorldUtil.Drop(m_dropWhenDestroyed, transform.position + Vector3.up * 0.5f);
-        if (m_logPrefab != null) UnityEngine.Object.Instantiate(m_logPrefab, transform.position + Vector3.up, transform.rotation);
-        WorldUtil.Remove(gameObject);
-    }
+    // Chop damage from a tool of at least the minimum tier; at 0 health the tree drops its wood and goes.
+    public void Damage(HitData hit) => WorldUtil.Hit(this, m_nview, ref m_hp, ref m_gone, hit, m_minToolTier, hit?.m_damage.m_chop ?? 0f, m_dropWhenDestroyed);
 }
 
 public class TreeLog : MonoBehaviour
@@ -122,26 +118,13 @@ public class TreeLog : MonoBehaviour
     public float m_health = 40f;
     public int m_minToolTier;
     public DropTable m_dropWhenDestroyed = new DropTable();
-    public GameObject m_subLogPrefab;
-    public EffectList m_hitEffect = new EffectList();
-    public EffectList m_destroyedEffect = new EffectList();
     private ZNetView m_nview;
     private float m_hp;
     private bool m_gone;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); m_hp = m_health; }
 
-    public void Damage(HitData hit)
-    {
-        if (m_gone || hit == null || hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f) return;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity);
-        if (!WorldUtil.Wear(m_nview, ref m_hp, "health", hit.m_damage.m_chop)) return;
-        m_gone = true;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
-        WorldUtil.Drop(m_dropWhenDestroyed, transform.position + Vector3.up * 0.5f);
-        if (m_subLogPrefab != null) UnityEngine.Object.Instantiate(m_subLogPrefab, transform.position, transform.rotation);
-        WorldUtil.Remove(gameObject);
-    }
+    public void Damage(HitData hit) => WorldUtil.Hit(this, m_nview, ref m_hp, ref m_gone, hit, m_minToolTier, hit?.m_damage.m_chop ?? 0f, m_dropWhenDestroyed);
 }
 
 // A rock of separately breakable areas (its child colliders); each area drops when broken, the rock goes with the last.
@@ -151,8 +134,6 @@ public class MineRock : MonoBehaviour
     public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();
     public GameObject m_areaRoot;
-    public EffectList m_hitEffect = new EffectList();
-    public EffectList m_destroyedEffect = new EffectList();
     private ZNetView m_nview;
     private Collider[] m_hitAreas = new Collider[0];
     private float[] m_areaHealth = new float[0];
@@ -174,14 +155,12 @@ public class MineRock : MonoBehaviour
         int area = Array.IndexOf(m_hitAreas, hit.m_hitCollider);
         if (area < 0 || !AreaAlive(area)) area = FirstAlive();
         if (area < 0) return;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity);
         if (!WorldUtil.Wear(m_nview, ref m_areaHealth[area], "Health" + area, hit.m_damage.m_pickaxe)) return;
         Collider col = m_hitAreas[area];
         WorldUtil.Drop(m_dropItems, col != null ? col.bounds.center : transform.position);
         if (FirstAlive() < 0)
         {
             m_gone = true;
-            m_destroyedEffect.Create(transform.position, transform.rotation);
             WorldUtil.Remove(gameObject);
         }
         else if (col != null && col.gameObject != gameObject) col.gameObject.SetActive(false);
@@ -200,24 +179,13 @@ public class MineRock5 : MonoBehaviour
     public float m_health = 50f;
     public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();
-    public EffectList m_hitEffect = new EffectList();
-    public EffectList m_destroyedEffect = new EffectList();
     private ZNetView m_nview;
     private float m_hp;
     private bool m_gone;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); m_hp = m_health; }
 
-    public void Damage(HitData hit)
-    {
-        if (m_gone || hit == null || hit.m_toolTier < m_minToolTier || hit.m_damage.m_pickaxe <= 0f) return;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity);
-        if (!WorldUtil.Wear(m_nview, ref m_hp, "health", hit.m_damage.m_pickaxe)) return;
-        m_gone = true;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
-        WorldUtil.Drop(m_dropItems, transform.position + Vector3.up * 0.5f);
-        WorldUtil.Remove(gameObject);
-    }
+    public void Damage(HitData hit) => WorldUtil.Hit(this, m_nview, ref m_hp, ref m_gone, hit, m_minToolTier, hit?.m_damage.m_pickaxe ?? 0f, m_dropItems);
 }
 
 // Breakable props; src/ only strips it from its clones, so it carries nothing here.

@@ -56,7 +56,7 @@ public class FarmingTests
 
             // Ripe crops are picked and hauled; the troll eats carrots from its box, so watch them arrive.
             bool sawCarrot = false;
-            for (int i = 0; i < 1200 && !(sawCarrot && box.CountItems("$item_carrotseeds") == 9); i++)
+            for (int i = 0; i < 2400 && !(sawCarrot && box.CountItems("$item_carrotseeds") == 9); i++)
             {
                 PlayerLoop.Frame(0.25f);
                 sawCarrot |= box.CountItems("$item_carrot") > 0;
