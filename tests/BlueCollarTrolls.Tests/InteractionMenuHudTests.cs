@@ -162,9 +162,18 @@ public class InteractionMenuHudTests
             PlayerLoop.Run(0.2f);
             Assert.True(Shows("Task: Starving — Needs food in dues box"));
 
+            // Alt frees the cursor: the detailed card (420 x 154 at 0, 0.6669) is dragged by 400, -200 and its place saved.
             PlayerLoop.Hold(KeyCode.LeftAlt, true);
             PlayerLoop.Run(0.2f);
             Assert.False(P.LastTakeInput);
+            PlayerLoop.Mouse(new Vector2(20f, 380f), true);
+            PlayerLoop.Frame();
+            PlayerLoop.Mouse(new Vector2(420f, 580f), true);
+            PlayerLoop.Frame();
+            PlayerLoop.Mouse(new Vector2(420f, 580f), false);
+            PlayerLoop.Frame();
+            Assert.Equal(400f / 1500f, BlueCollarTrollsPlugin.HudScreenX.Value, 3);
+            Assert.Equal(0.6669027f - 200f / 926f, BlueCollarTrollsPlugin.HudScreenY.Value, 3);
             PlayerLoop.Hold(KeyCode.LeftAlt, false);
             PlayerLoop.Run(0.2f);
             Assert.True(P.LastTakeInput);
@@ -180,6 +189,8 @@ public class InteractionMenuHudTests
         {
             BlueCollarTrollsPlugin.HudVisible.Value = false;
             BlueCollarTrollsPlugin.HudDetailedContracts.Value = false;
+            BlueCollarTrollsPlugin.HudScreenX.Value = 0f;
+            BlueCollarTrollsPlugin.HudScreenY.Value = 0.6669027f;
             Reset();
         }
     }
