@@ -12,22 +12,7 @@ public class Heightmap : MonoBehaviour
         All = Meadows | Swamp | Mountain | BlackForest | Plains | AshLands | DeepNorth | Ocean | Mistlands
     }
 
-    private static readonly List<Vector4> s_cultivated = new List<Vector4>();
-
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
-
-    // Stand-in for the Cultivator's terrain paint: ground within the radius of a cultivated spot counts as cultivated.
-    public static void Cultivate(Vector3 center, float radius) { s_cultivated.Add(new Vector4(center.x, center.y, center.z, radius)); }
-
-    public static bool IsCultivated(Vector3 point)
-    {
-        foreach (Vector4 c in s_cultivated)
-        {
-            float dx = point.x - c.x, dz = point.z - c.z;
-            if (dx * dx + dz * dz <= c.w * c.w) return true;
-        }
-        return false;
-    }
 }
 
 // The world's biomes: all Meadows unless a test puts a spot elsewhere.

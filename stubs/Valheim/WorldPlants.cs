@@ -62,7 +62,7 @@ public class Plant : MonoBehaviour
         Vector3 pos = transform.position;
         if (timeSincePlanted < 10.0) m_status = Status.Healthy;
         else if ((Heightmap.FindBiome(pos) & m_biome) == 0) m_status = Status.WrongBiome;
-        else if (m_needCultivatedGround && !Heightmap.IsCultivated(pos)) m_status = Status.NotCultivated;
+        else if (m_needCultivatedGround) m_status = Status.NotCultivated;   // the cultivator's ground paint is not kept here
         else if (HaveRoof()) m_status = Status.NoSun;
         else if (!HaveGrowSpace()) m_status = Status.NoSpace;
         else m_status = Status.Healthy;
