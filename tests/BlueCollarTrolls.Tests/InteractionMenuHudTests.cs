@@ -84,6 +84,29 @@ public class InteractionMenuHudTests
     }
 
     [Fact]
+    public void Hovering_the_hall_chest_and_its_troll_reads_the_union_a_plain_chest_stays_vanilla()
+    {
+        try
+        {
+            GameObject hall = Hall(new Vector3(1450f, 0f, 0f), new Vector3(3f, 0f, 0f));
+            Container chest = hall.GetComponent<Container>();
+            Assert.Equal("Troll Union", chest.GetHoverName());
+            Assert.StartsWith("[<color=yellow><b>$KEY_Use</b></color>] Talk to the union", chest.GetHoverText());
+            Assert.Contains("Shift+$KEY_Use</b></color>] Dues chest", chest.GetHoverText());
+
+            Character troll = Object.FindObjectsOfType<TrollWorkerInteract>().Single(t => (t.transform.position - hall.transform.position).magnitude < 20f).GetComponent<Character>();
+            Assert.Equal(hall.GetComponent<Trolward>().WorkerName, troll.GetHoverName());
+            Assert.StartsWith("[<color=yellow><b>$KEY_Use</b></color>] Greet Troll", troll.GetHoverText());
+
+            Container plain = TestWorld.Place("piece_chest_wood", new Vector3(1460f, 0f, 0f)).GetComponent<Container>();
+            PlayerLoop.Run(0.2f);
+            Assert.Equal("$piece_chestwood", plain.GetHoverName());
+            Assert.StartsWith("$piece_chestwood", plain.GetHoverText());
+        }
+        finally { Reset(); }
+    }
+
+    [Fact]
     public void Tier_upgrade_takes_200_coins_and_refuses_when_short()
     {
         GameObject coins = ObjectDB.instance.GetItemPrefab("Coins");
