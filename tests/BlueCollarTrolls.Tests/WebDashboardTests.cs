@@ -116,4 +116,75 @@ public class WebDashboardTests : IDisposable
             foreach (string f in made) File.Delete(f);
         }
     }
+
+    [Fact]
+    public void Ward_actions_seat_the_best_axe_hand_it_back_promote_up_to_tier_3_and_toggle_the_hud()
+    {
+        Player player = Player.m_localPlayer;
+        bool visible = BlueCollarTrollsPlugin.HudVisible.Value;
+        try
+        {
+            GameObject hall = TestWorld.Place("BCT_UnionHall", new Vector3(900f, 0f, 0f));
+            Inventory box = hall.GetComponent<Container>().GetInventory();
+            foreach (string tool in new[] { "AxeStone", "AxeBronze", "PickaxeBronze" }) box.AddItem(ZNetScene.instance.GetPrefab(tool), 1);
+            string ward = "{\"wardId\":" + hall.GetComponent<Trolward>().GetInstanceID() + "}";
+            Assert.Equal(200, Http("POST", "/ward/equip_best", ward).code);
+            JObject c = Contract();
+            Assert.True((bool)c["HasTool"]);
+            Assert.Equal(2, (int)c["EquippedToolTier"]);
+            Assert.Equal("0", box.GetAllItems().Single(i => i.m_shared.m_name == "$item_axe_bronze").m_customData["BCT_seat"]);
+
+            Assert.Equal(405, Http("GET", "/ward/unequip_tool").code);
+            Assert.Equal(400, Http("POST", "/ward/unequip_tool", "").code);
+            Assert.Equal(200, Http("POST", "/ward/unequip_tool", ward).code);
+            c = Contract();
+            Assert.Equal((false, "None"), ((bool)c["HasTool"], (string)c["EquippedToolName"]));
+            Assert.DoesNotContain(box.GetAllItems(), i => i.m_shared.m_name == "$item_axe_bronze");
+            ItemDrop.ItemData back = player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$item_axe_bronze");
+            player.GetInventory().RemoveItem(back);
+            Assert.False(back.m_customData.ContainsKey("BCT_seat"));
+            Assert.StartsWith("Retrieved ", player.Messages.Last());
+
+            // Free over the web, one tier a call, capped at 3.
+            Assert.Equal(405, Http("GET", "/ward/promote").code);
+            Assert.Equal(1, (int)Contract()["Level"]);
+            for (int i = 0; i < 3; i++) Http("POST", "/ward/promote", ward);
+            Assert.Equal(3, (int)Contract()["Level"]);
+
+            Http("GET", "/hud/toggle");
+            Assert.Equal(!visible, (bool)JObject.Parse(Http("GET", "/hud/state").body)["visible"]);
+        }
+        finally
+        {
+            BlueCollarTrollsPlugin.HudVisible.Value = visible;
+        }
+    }
+
+    [Fact]
+    public void Collector_is_listed_and_apply_changes_its_look_remembers_it_and_refuses_bad_bodies()
+    {
+        GameObject stake = TestWorld.Place("BCT_CollectorStake", new Vector3(1100f, 0f, 0f));
+        try
+        {
+            PlayerLoop.Run(1f, 0.25f);
+            string id = stake.GetComponent<ZNetView>().GetZDO().m_uid.ToString();
+            JObject c = (JObject)JObject.Parse(Http("GET", "/collector").body)["collectors"].Single();
+            Assert.Equal((id, stake.GetComponent<Sign>().GetHoverName()), ((string)c["id"], (string)c["name"]));
+
+            var (code, body, _) = Http("POST", "/collector/apply", "{\"id\":\"" + id + "\",\"face\":270,\"scale\":3,\"sit\":1.5}");
+            Assert.Equal((200, "{\"ok\":true}"), (code, body));
+            c = (JObject)JObject.Parse(Http("GET", "/collector").body)["collectors"].Single();
+            Assert.Equal((-90f, 2.5f, 1.5f), ((float)c["face"], (float)c["scale"], (float)c["sit"]));
+            Assert.Contains("c " + id + " -90 2.5 1.5", File.ReadAllLines(Path.Combine(Paths.ConfigPath, "bluecollar_collectors.txt")));
+
+            Assert.Equal((200, "{\"ok\":false}"), Take2(Http("POST", "/collector/apply", "{\"id\":\"1:2\",\"face\":10}")));
+            Assert.Equal((400, "{\"ok\":false}"), Take2(Http("POST", "/collector/apply", "not json")));
+        }
+        finally
+        {
+            stake.GetComponent<ZNetView>().Destroy();   // the hammer's remove takes the hold along
+        }
+    }
+
+    private static (int, string) Take2((int code, string body, string type) r) => (r.code, r.body);
 }
