@@ -9,17 +9,6 @@ public class LumberMiningTests
 
     private static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
 
-    // A hall at x with food and the given items in its dues chest.
-    private static Inventory Hall(float x, out Trolward ward, params string[] items)
-    {
-        GameObject hall = TestWorld.Place("BCT_UnionHall", new Vector3(x, 0f, 0f));
-        ward = hall.GetComponent<Trolward>();
-        Inventory box = hall.GetComponent<Container>().GetInventory();
-        box.AddItem(Prefab("CookedMeat"), 5);
-        foreach (string item in items) box.AddItem(Prefab(item), 1);
-        return box;
-    }
-
     private static ItemDrop Drop(string item, Vector3 at) =>
         ItemDrop.DropItem(Prefab(item).GetComponent<ItemDrop>().m_itemData, 1, at, Quaternion.identity);
 
@@ -28,7 +17,7 @@ public class LumberMiningTests
     {
         try
         {
-            Inventory box = Hall(1000f, out _, "AxeBronze");
+            Inventory box = TestWorld.Hall(new Vector3(1000f, 0f, 0f), out _, "AxeBronze");
             GameObject tree = TestWorld.Place("Beech", new Vector3(1010f, 0f, 0f));
             PlayerLoop.Run(15f, 0.2f);
             Assert.True(tree == null);
@@ -43,7 +32,7 @@ public class LumberMiningTests
     {
         try
         {
-            Inventory box = Hall(1300f, out Trolward ward, "AxeBronze");
+            Inventory box = TestWorld.Hall(new Vector3(1300f, 0f, 0f), out Trolward ward, "AxeBronze");
             GameObject tree = TestWorld.Place("Beech", new Vector3(1336f, 0f, 0f));
             ItemDrop far = Drop("Stone", new Vector3(1300f, 0.2f, -36f));
             ItemDrop near = Drop("Stone", new Vector3(1300f, 0.2f, -20f));
@@ -63,7 +52,7 @@ public class LumberMiningTests
         try
         {
             // A club is no axe.
-            Hall(1600f, out Trolward ward, "Club");
+            TestWorld.Hall(new Vector3(1600f, 0f, 0f), out Trolward ward, "Club");
             GameObject tree = TestWorld.Place("Beech", new Vector3(1606f, 0f, 0f));
             PlayerLoop.Run(8f, 0.2f);
             Assert.True(tree != null);
@@ -78,7 +67,7 @@ public class LumberMiningTests
     {
         try
         {
-            Inventory box = Hall(1900f, out Trolward ward, "PickaxeBronze");
+            Inventory box = TestWorld.Hall(new Vector3(1900f, 0f, 0f), out Trolward ward, "PickaxeBronze");
             PlayerLoop.Frame();
             ward.KindIndex = (int)TrolwardKind.Mining; // as the union menu's profession button does
             GameObject rock = TestWorld.Place("Rock_3", new Vector3(1908f, 0f, 0f));
@@ -97,7 +86,7 @@ public class LumberMiningTests
     {
         try
         {
-            Inventory box = Hall(2200f, out _);
+            Inventory box = TestWorld.Hall(new Vector3(2200f, 0f, 0f), out _);
             Assert.True(box.AddItem(Prefab("Stone"), box.GetEmptySlots() * 50));
             Inventory near = TestWorld.Place("piece_chest_wood", new Vector3(2200f, 0f, 12f)).GetComponent<Container>().GetInventory();
             Inventory far = TestWorld.Place("piece_chest_wood", new Vector3(2200f, 0f, -20f)).GetComponent<Container>().GetInventory();

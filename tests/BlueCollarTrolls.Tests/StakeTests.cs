@@ -9,22 +9,12 @@ public class StakeTests
 
     private static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
 
-    private static Inventory Hall(Vector3 at, out Trolward ward, params string[] items)
-    {
-        GameObject hall = TestWorld.Place("BCT_UnionHall", at);
-        ward = hall.GetComponent<Trolward>();
-        Inventory box = hall.GetComponent<Container>().GetInventory();
-        box.AddItem(Prefab("CookedMeat"), 5);
-        foreach (string item in items) box.AddItem(Prefab(item), 1);
-        return box;
-    }
-
     [Fact]
     public void A_seat_sent_to_a_claim_stake_fells_trees_there_and_not_at_the_hall()
     {
         try
         {
-            Inventory box = Hall(new Vector3(2500f, 0f, 0f), out Trolward ward, "AxeBronze");
+            Inventory box = TestWorld.Hall(new Vector3(2500f, 0f, 0f), out Trolward ward, "AxeBronze");
             ClaimStake stake = TestWorld.Place("BCT_ClaimStake", new Vector3(2540f, 0f, 0f)).GetComponent<ClaimStake>();
             GameObject byStake = TestWorld.Place("Beech", new Vector3(2545f, 0f, 0f));
             GameObject byHall = TestWorld.Place("Beech", new Vector3(2500f, 0f, 6f));
@@ -50,7 +40,7 @@ public class StakeTests
         GameObject stake = null;
         try
         {
-            Hall(new Vector3(2800f, 0f, 0f), out _);
+            TestWorld.Hall(new Vector3(2800f, 0f, 0f), out _);
             stake = TestWorld.Place("BCT_CollectorStake", new Vector3(2860f, 0f, 0f));
             Drop("Wood", 1, new Vector3(2875f, 0.2f, 0f));
             Drop("Wood", 1, new Vector3(2875f, 0.2f, 2f));
@@ -73,7 +63,7 @@ public class StakeTests
         GameObject stake = null;
         try
         {
-            Hall(new Vector3(3100f, 0f, 0f), out _);
+            TestWorld.Hall(new Vector3(3100f, 0f, 0f), out _);
             stake = TestWorld.Place("BCT_CollectorStake", new Vector3(3160f, 0f, 0f));
             ItemDrop.ItemData axe = Prefab("AxeBronze").GetComponent<ItemDrop>().m_itemData.Clone();
             axe.m_quality = 3;

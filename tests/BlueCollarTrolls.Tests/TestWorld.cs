@@ -52,6 +52,17 @@ internal static class TestWorld
         return go;
     }
 
+    // A Union Hall with food and the given items in its dues chest.
+    public static Inventory Hall(Vector3 at, out Trolward ward, params string[] items)
+    {
+        GameObject hall = Place("BCT_UnionHall", at);
+        ward = hall.GetComponent<Trolward>();
+        Inventory box = hall.GetComponent<Container>().GetInventory();
+        box.AddItem(ZNetScene.instance.GetPrefab("CookedMeat"), 5);
+        foreach (string item in items) box.AddItem(ZNetScene.instance.GetPrefab(item), 1);
+        return box;
+    }
+
     // Removes what the last test placed and the drops lying around.
     public static void Clear()
     {
