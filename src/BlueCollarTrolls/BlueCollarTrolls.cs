@@ -520,6 +520,8 @@ namespace BlueCollarTrolls
                     if (ward != null && ward.Larder != null)
                     {
                         ward.TryUpdateTool();
+                        ItemDrop.ItemData best = ward.FindBestUntaggedTool(ward.Larder.GetInventory());
+                        if (best != null && (!ward.HasTool || best.m_shared.m_toolTier > ward.GetEquippedToolTier())) ward.TryEquipToolFromBox(best);
                     }
                 });
             }

@@ -415,7 +415,7 @@ namespace BlueCollarTrolls
                 while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(text, list, ref item));
                 foreach (ZDO zDO in list)
                 {
-                    if (zDO != null && zDO.IsOwner())
+                    if (zDO != null && zDO.IsOwner() && zDO.Persistent)
                     {
                         Vector3 position = zDO.GetPosition();
                         foreach (Trolward val in wards)

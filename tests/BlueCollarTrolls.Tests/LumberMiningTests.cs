@@ -17,12 +17,14 @@ public class LumberMiningTests
     {
         try
         {
-            Inventory box = TestWorld.Hall(new Vector3(1000f, 0f, 0f), out _, "AxeBronze");
+            // A pickaxe of a higher tier is no lumber tool: the seat takes the axe.
+            Inventory box = TestWorld.Hall(new Vector3(1000f, 0f, 0f), out Trolward ward, "AxeStone", "PickaxeAntler");
             GameObject tree = TestWorld.Place("Beech", new Vector3(1010f, 0f, 0f));
             PlayerLoop.Run(15f, 0.2f);
+            Assert.Equal("$item_axe_stone", ward.EquippedTool.m_shared.m_name);
             Assert.True(tree == null);
             Assert.InRange(box.CountItems("$item_wood"), 2, 3);
-            Assert.Equal(1, box.CountItems("$item_axe_bronze"));
+            Assert.Equal(1, box.CountItems("$item_axe_stone"));
         }
         finally { TestWorld.Clear(); }
     }
@@ -70,6 +72,7 @@ public class LumberMiningTests
             Inventory box = TestWorld.Hall(new Vector3(1900f, 0f, 0f), out Trolward ward, "PickaxeBronze");
             PlayerLoop.Frame();
             ward.KindIndex = (int)TrolwardKind.Mining; // as the union menu's profession button does
+            ward.TryEquipToolFromBox(box.GetAllItems().Find(i => i.m_shared.m_name == "$item_pickaxe_bronze")); // and its "Equip … from the dues chest"
             GameObject rock = TestWorld.Place("Rock_3", new Vector3(1908f, 0f, 0f));
             GameObject copper = TestWorld.Place("rock4_copper", new Vector3(1900f, 0f, 10f));
             PlayerLoop.Run(20f, 0.2f);

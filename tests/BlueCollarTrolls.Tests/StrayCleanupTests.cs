@@ -47,14 +47,17 @@ public class StrayCleanupTests
             PlayerLoop.Run(1f);
             Assert.True(near.IsValid());   // no ward loaded yet
             TestWorld.Place("BCT_UnionHall", at);
-            RunUntilGone(near, 11f);
+            PlayerLoop.Frame(0.25f);
+            Character troll = UnityEngine.Object.FindObjectsOfType<Character>().Single(c => c.name == "HiredTroll" && Vector3.Distance(c.transform.position, at) < 5f);
+            TrolwardRep rep = UnityEngine.Object.FindObjectsOfType<TrolwardRep>().Single(r => Vector3.Distance(r.transform.position, at) < 0.01f);
+            string log = TestWorld.Logged(() => RunUntilGone(near, 11f));
             Assert.Null(ZDOMan.instance.GetZDO(near.m_uid));
             Assert.Same(far, ZDOMan.instance.GetZDO(far.m_uid));
             Assert.Same(foreign, ZDOMan.instance.GetZDO(foreign.m_uid));
-            // The hall's own troll and rep stood inside the radius too: they are back a moment later.
-            PlayerLoop.Run(0.5f);
-            Assert.Contains(UnityEngine.Object.FindObjectsOfType<Character>(), c => c.name == "HiredTroll" && Vector3.Distance(c.transform.position, at) < 5f);
-            Assert.Contains(UnityEngine.Object.FindObjectsOfType<TrolwardRep>(), r => Vector3.Distance(r.transform.position, at) < 0.01f);
+            // The hall's own troll and rep stand inside the radius too, but they were never saved: they stay.
+            Assert.Contains("removed 1 stray hire(s)", log);
+            Assert.True(troll != null && troll.GetComponent<ZNetView>().IsValid());
+            Assert.True(rep != null && rep.GetComponent<ZNetView>().IsValid());
         }
         finally
         {

@@ -63,6 +63,18 @@ internal static class TestWorld
         return box;
     }
 
+    // What the log (Jotunn's and the engine's, both on the console) says while the action runs.
+    public static string Logged(Action action)
+    {
+        TextWriter stdout = Console.Out, stderr = Console.Error;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        Console.SetError(log);
+        try { action(); }
+        finally { Console.SetOut(stdout); Console.SetError(stderr); }
+        return log.ToString();
+    }
+
     // Removes what the last test placed and the drops lying around.
     public static void Clear()
     {

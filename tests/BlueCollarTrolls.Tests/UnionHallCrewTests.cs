@@ -79,7 +79,16 @@ public class UnionHallCrewTests
             ItemDrop.ItemData back = player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == axe.m_shared.m_name);
             Assert.Null(Seat(back));
             Assert.Equal("", zdo.GetString("bct_gear"));
-            player.GetInventory().RemoveItem(back);
+
+            // Back from the player's own inventory: the rest of the menu is drawn in that frame too.
+            PlayerLoop.Frame(0.1f);
+            PlayerLoop.Click(PlayerLoop.Drawn.Single(t => t.StartsWith("Equip ") && t.EndsWith(" from inventory")));
+            Assert.DoesNotContain("Exception", TestWorld.Logged(() => PlayerLoop.Frame(0.1f)));
+            Assert.Contains(PlayerLoop.Drawn, t => t.Contains("Work claim"));
+            ItemDrop.ItemData seated = chest.GetInventory().GetAllItems().Single();
+            Assert.Equal((axe.m_shared.m_name, "0"), (seated.m_shared.m_name, Seat(seated)));
+            Assert.Same(seated, ward.EquippedTool);
+            Assert.DoesNotContain(player.GetInventory().GetAllItems(), i => i.m_shared.m_name == axe.m_shared.m_name);
         }
         finally
         {
@@ -115,6 +124,10 @@ public class UnionHallCrewTests
             Assert.Equal(new[] { 0, 1, 2, 3 }, Enumerable.Range(0, 4).Select(i => ward.GetSeat(i).KindIndex));
             Assert.All(Enumerable.Range(0, 4), i => Assert.True(TrollNames.Fits(i, names[i])));
             Assert.Equal(4, names.Distinct().Count());
+            // A food a second, to the hungriest seat: 0, 1 and 2 eat; the sorter in seat 3 has none.
+            foreach (string food in new[] { "CookedMeat", "QueensJam", "Raspberry" }) Add(chest, food);
+            PlayerLoop.Run(3.5f);
+            Assert.Equal(new[] { WorkSeconds("QueensJam"), WorkSeconds("Raspberry"), 0f }, new[] { 1, 2, 3 }.Select(i => zdo.GetFloat("bct_fuel_" + i)));
 
             ItemDrop.ItemData pick = Add(chest, "PickaxeBronze");
             ItemDrop.ItemData cultivator = Add(chest, "Cultivator");
@@ -124,7 +137,7 @@ public class UnionHallCrewTests
             Assert.Equal("1", Seat(pick));
             Assert.Equal("2", Seat(cultivator));
 
-            // Dismissing the miner frees his pickaxe; the farmer moves up into seat 1 with his record and tool.
+            // Dismissing the miner frees his pickaxe; the farmer moves up into seat 1 with his record, work time and tool.
             ward.DismissSeat(1);
             PlayerLoop.Run(1.5f);
             Assert.Equal(3, ward.SeatCount);
@@ -134,8 +147,30 @@ public class UnionHallCrewTests
             Assert.Equal(names[2], zdo.GetString("bct_name_1"));
             Assert.StartsWith("Cultivator|", zdo.GetString("bct_gear_1"));
             Assert.Equal("", zdo.GetString("bct_gear_3"));
+            Assert.Equal(new[] { WorkSeconds("Raspberry"), 0f }, new[] { 1, 2 }.Select(i => zdo.GetFloat("bct_fuel_" + i)));
             Assert.Same(cultivator, ward.GetSeat(1).EquippedTool);
         }
         finally { TestWorld.Clear(); }
+    }
+
+    [Fact]
+    public void A_troll_at_its_cap_leaves_the_food_that_would_not_fit_in_the_chest()
+    {
+        float cap = BlueCollarTrollsPlugin.FuelCapSeconds.Value;
+        try
+        {
+            // Two of the five meats fill the lumberjack to the cap; chopping then burns a little of it.
+            BlueCollarTrollsPlugin.FuelCapSeconds.Value = 2 * WorkSeconds("CookedMeat");
+            Inventory box = TestWorld.Hall(new Vector3(-640f, 0f, 640f), out Trolward ward, "AxeBronze");
+            TestWorld.Place("Beech", new Vector3(-630f, 0f, 640f));
+            PlayerLoop.Run(8f, 0.2f);
+            Assert.InRange(ward.HudFuel, WorkSeconds("CookedMeat"), BlueCollarTrollsPlugin.FuelCapSeconds.Value - 1f);
+            Assert.Equal(3, box.CountItems("$item_boar_meat_cooked"));
+        }
+        finally
+        {
+            BlueCollarTrollsPlugin.FuelCapSeconds.Value = cap;
+            TestWorld.Clear();
+        }
     }
 }

@@ -144,6 +144,9 @@ public class WebDashboardTests : IDisposable
             player.GetInventory().RemoveItem(back);
             Assert.False(back.m_customData.ContainsKey("BCT_seat"));
             Assert.StartsWith("Retrieved ", player.Messages.Last());
+            // Once a tool has been taken, "Equip best" still seats the best one left in the chest.
+            Http("POST", "/ward/equip_best", ward);
+            Assert.Same(box.GetAllItems().Single(i => i.m_shared.m_name == "$item_axe_stone"), hall.GetComponent<Trolward>().EquippedTool);
 
             // Free over the web, one tier a call, capped at 3.
             Assert.Equal(405, Http("GET", "/ward/promote").code);

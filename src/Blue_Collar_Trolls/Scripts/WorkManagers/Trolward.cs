@@ -1237,6 +1237,7 @@ namespace BlueCollarTrolls
                 float nourishment = Nourishment(item);
                 if (nourishment <= 0f) continue;
                 float seconds = nourishment * BlueCollarTrollsPlugin.FoodSecondsPerPoint.Value;
+                if (m_fuel + seconds > BlueCollarTrollsPlugin.FuelCapSeconds.Value) continue;
                 if (inv.RemoveItem(item, 1))
                 {
                     m_fuel = Mathf.Min(BlueCollarTrollsPlugin.FuelCapSeconds.Value, m_fuel + seconds);
@@ -1811,7 +1812,7 @@ namespace BlueCollarTrolls
             }
         }
 
-        private ItemDrop.ItemData FindBestUntaggedTool(Inventory inv)
+        internal ItemDrop.ItemData FindBestUntaggedTool(Inventory inv)
         {
             List<ItemDrop.ItemData> items = inv.GetAllItems();
             ItemDrop.ItemData best = null;
@@ -1831,10 +1832,10 @@ namespace BlueCollarTrolls
             switch (Kind)
             {
                 case TrolwardKind.Lumber:
-                    return skill == Skills.SkillType.Axes
+                    return skill != Skills.SkillType.Pickaxes && (skill == Skills.SkillType.Axes
                         || skill == Skills.SkillType.WoodCutting
                         || item.m_shared.m_damages.m_chop > 0f
-                        || (item.m_shared.m_name != null && item.m_shared.m_name.IndexOf("axe", StringComparison.OrdinalIgnoreCase) >= 0);
+                        || (item.m_shared.m_name != null && item.m_shared.m_name.IndexOf("axe", StringComparison.OrdinalIgnoreCase) >= 0));
                 case TrolwardKind.Mining:
                     return skill == Skills.SkillType.Pickaxes;
                 case TrolwardKind.Defense:
@@ -3043,6 +3044,10 @@ namespace BlueCollarTrolls
             if (index <= 0 || index >= CrewCount || m_zdo == null) return;
 
             RetagSeatsAfterDismiss(index);
+            foreach (Trolward seat in m_extraSeats)
+            {
+                if (seat != null) { seat.StoreFuel(); seat.m_fuelLoaded = false; }
+            }
             for (int i = index; i < CrewCount - 1; i++)
             {
                 MoveSeatData(i + 1, i);

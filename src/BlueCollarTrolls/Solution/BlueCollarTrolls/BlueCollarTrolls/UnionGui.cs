@@ -515,7 +515,7 @@ public class UnionGui : MonoBehaviour
         int shown = 0;
         if (player != null)
         {
-            foreach (var item in player.GetInventory().GetAllItems())
+            foreach (var item in new List<ItemDrop.ItemData>(player.GetInventory().GetAllItems()))
             {
                 if (item == null || item.m_shared == null) continue;
                 if (!seat.IsAcceptedToolForCurrentJob(item)) continue;
