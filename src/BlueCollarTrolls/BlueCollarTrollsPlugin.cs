@@ -321,19 +321,22 @@ namespace BlueCollarTrolls
             Settings[6] = new TrolwardSettings(Config, "Apiary", 30f, 0f, 0, 2f, true);
             // One-shot default migration for saves whose sorting-ward range was
             // written under the earlier 30 m default. A later in-game adjust
-            // still wins: the range is saved, so the bump cannot repeat.
-            if (Settings[3].Range.Value <= 30f)
+            // still wins: DefaultsMigrated is saved, so the bump cannot repeat.
+            ConfigEntry<bool> migrated = Config.Bind("General", "DefaultsMigrated", false,
+                                     "Set once the sorting range and axe scale of older builds were bumped to the new defaults.");
+            if (!migrated.Value && Settings[3].Range.Value <= 30f)
             {
                 Settings[3].Range.Value = 60f;
                 Config.Save();
                 Jotunn.Logger.LogInfo((object)"Blue Collar Trolls: bumped Sorting (cleanup boy) range to 60m");
             }
-            if (AxeScale.Value <= 0.3f)
+            if (!migrated.Value && AxeScale.Value <= 0.3f)
             {
                 AxeScale.Value = 1f;
                 Config.Save();
                 Jotunn.Logger.LogInfo((object)"Blue Collar Trolls: bumped AxeScale to 1 (tool model now shares the troll's own scale)");
             }
+            migrated.Value = true;
 
             try
             {
@@ -1475,7 +1478,7 @@ namespace BlueCollarTrolls
 
             // Reuse the crafted icon from EnsurePlotBuildableComponents (bed icon for beds).
             Piece plotPiece = prefab.GetComponent<Piece>();
-            Sprite plotIcon = plotPiece != null && plotPiece.m_icon != null ? plotPiece.m_icon : FarmPlotModel.GetPlotIcon(index == 0 ? 4 : 8);
+            Sprite plotIcon = plotPiece != null && plotPiece.m_icon != null ? plotPiece.m_icon : FarmPlotModel.GetPlotIcon(index == 1 ? 8 : 4);
 
             PieceConfig config = new PieceConfig
             {
@@ -1518,7 +1521,7 @@ namespace BlueCollarTrolls
 
             piece.m_category = PieceManager.Instance.AddPieceCategory("DFG");
 
-            Sprite icon = FarmPlotModel.GetPlotIcon(index == 0 ? 4 : 8); if (icon != null) piece.m_icon = icon;
+            Sprite icon = FarmPlotModel.GetPlotIcon(index == 1 ? 8 : 4); if (icon != null) piece.m_icon = icon;
 
             ItemDrop stoneItem = ResolveStoneItem();
             ItemDrop woodItem = ResolveWoodItem();

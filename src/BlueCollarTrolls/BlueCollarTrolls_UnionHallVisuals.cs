@@ -413,7 +413,7 @@ namespace BlueCollarTrolls
                     {
                         int bvIdx = img["bufferView"].Value<int>();
                         var bv = (JObject)bufferViews[bvIdx];
-                        int offset = bv["byteOffset"].Value<int>();
+                        int offset = bv.ContainsKey("byteOffset") ? bv["byteOffset"].Value<int>() : 0;
                         int length = bv["byteLength"].Value<int>();
 
                         byte[] pngBytes = new byte[length];
@@ -436,7 +436,7 @@ namespace BlueCollarTrolls
             {
                 int bvIdx = ((JObject)images[0])["bufferView"].Value<int>();
                 var bv = (JObject)bufferViews[bvIdx];
-                int offset = bv["byteOffset"].Value<int>();
+                int offset = bv.ContainsKey("byteOffset") ? bv["byteOffset"].Value<int>() : 0;
                 int length = bv["byteLength"].Value<int>();
 
                 byte[] pngBytes = new byte[length];
@@ -528,7 +528,7 @@ namespace BlueCollarTrolls
             int bvIndex = acc["bufferView"].Value<int>();
             int accOffset = acc.ContainsKey("byteOffset") ? acc["byteOffset"].Value<int>() : 0;
             var bv = (JObject)bufferViews[bvIndex];
-            int bvOffset = bv["byteOffset"].Value<int>();
+            int bvOffset = bv.ContainsKey("byteOffset") ? bv["byteOffset"].Value<int>() : 0;
             int stride = bv.ContainsKey("byteStride") ? bv["byteStride"].Value<int>() : 12;
 
             var result = new Vector3[count];
@@ -551,7 +551,7 @@ namespace BlueCollarTrolls
             int bvIndex = acc["bufferView"].Value<int>();
             int accOffset = acc.ContainsKey("byteOffset") ? acc["byteOffset"].Value<int>() : 0;
             var bv = (JObject)bufferViews[bvIndex];
-            int bvOffset = bv["byteOffset"].Value<int>();
+            int bvOffset = bv.ContainsKey("byteOffset") ? bv["byteOffset"].Value<int>() : 0;
             int stride = bv.ContainsKey("byteStride") ? bv["byteStride"].Value<int>() : 8;
 
             var result = new Vector2[count];
@@ -574,7 +574,7 @@ namespace BlueCollarTrolls
             int accOffset = acc.ContainsKey("byteOffset") ? acc["byteOffset"].Value<int>() : 0;
             int componentType = acc["componentType"].Value<int>();
             var bv = (JObject)bufferViews[bvIndex];
-            int bvOffset = bv["byteOffset"].Value<int>();
+            int bvOffset = bv.ContainsKey("byteOffset") ? bv["byteOffset"].Value<int>() : 0;
 
             var result = new int[count];
             int baseOffset = bvOffset + accOffset;

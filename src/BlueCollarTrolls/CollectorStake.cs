@@ -316,6 +316,11 @@ namespace BlueCollarTrolls
                 return false;
             }
             RestoreCollectorLook();
+            if (!IsOwner)
+            {
+                m_ready = false;
+                return true;
+            }
             if (m_ready)
             {
                 return true;

@@ -222,6 +222,9 @@ namespace BlueCollarTrolls
             m_walk = walk; m_plant = plant; m_mesh = mesh; m_verts = verts; m_norms = norms;
         }
 
+        // A mesh made at runtime is not freed with its object.
+        private void OnDestroy() { if (m_mesh != null) Destroy(m_mesh); }
+
         private void Update()
         {
             if (m_walk == null || m_mesh == null) return;

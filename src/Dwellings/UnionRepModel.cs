@@ -579,7 +579,10 @@ namespace BlueCollarTrolls
             int comps = ComponentCount(acc["type"].Value<string>());
             int start = ViewStart(views, accessors, accessorIndex);
             byte[] outv = new byte[count * comps];
-            Buffer.BlockCopy(bin, start, outv, 0, outv.Length);
+            if (acc["componentType"] != null && acc["componentType"].Value<int>() == 5123) // u16 joints
+                for (int i = 0; i < outv.Length; i++) outv[i] = (byte)BitConverter.ToUInt16(bin, start + i * 2);
+            else
+                Buffer.BlockCopy(bin, start, outv, 0, outv.Length);
             return outv;
         }
 

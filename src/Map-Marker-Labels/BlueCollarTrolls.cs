@@ -350,7 +350,7 @@ namespace BlueCollarTrolls
                     for (int i = 0; i < anims.Count; i++)
                     {
                         string name = ((JObject)anims[i])["name"] != null ? (string)((JObject)anims[i])["name"] : "";
-                        if (string.Equals(name, namePart, StringComparison.OrdinalIgnoreCase)) { return i; }
+                        if (name.IndexOf(namePart, StringComparison.OrdinalIgnoreCase) >= 0) { return i; }
                     }
                     return -1;
                 }
@@ -444,6 +444,9 @@ namespace BlueCollarTrolls
 
         public void ClearAxe()
         { if (m_axe != null) { m_axe.gameObject.SetActive(false); } }
+
+        // A mesh made at runtime is not freed with its object.
+        private void OnDestroy() { if (m_mesh != null) Destroy(m_mesh); }
 
         private void Update()
         {

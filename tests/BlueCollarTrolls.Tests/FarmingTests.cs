@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -64,6 +65,25 @@ public class FarmingTests
             Assert.True(sawCarrot);
             Assert.Equal(9, box.CountItems("$item_carrotseeds"));   // slots 0, 4 and 8 grow seed carrots
             Assert.True(wild.CanBePicked());   // FarmingOnlyPlantedCrops: a wild crop is left alone
+        }
+        finally { Clear(); }
+    }
+
+    [Fact]
+    public void A_planting_trip_given_up_leaves_no_plot_behind_that_makes_a_wild_crop_look_planted()
+    {
+        try
+        {
+            Hall(new Vector3(-300f, 0f, 300f), TrolwardKind.Farming);
+            Trolward ward = Object.FindObjectsOfType<Trolward>().Single(w => w.transform.position == new Vector3(-300f, 0f, 300f));
+            FarmPlot plot = Plot("BCT_FarmPlot4x4", new Vector3(-308f, 10f, 300f), (int)FarmPlot.CropType.Carrot);   // up on a floor the troll cannot climb
+            Pickable wild = TestWorld.Place("RaspberryBush", new Vector3(-294f, 0f, 300f)).GetComponent<Pickable>();
+            PlayerLoop.Run(2f, 0.25f);
+            Assert.Equal("Cultivating & harvesting BCT_FarmPlot4x4", ward.GetCurrentTaskDescription());
+            plot.Selection = (int)FarmPlot.CropType.None;   // the player clears the crop; the trip times out
+            PlayerLoop.Run(26f, 0.25f);
+            Assert.DoesNotContain("RaspberryBush", ward.GetCurrentTaskDescription());
+            Assert.True(wild.CanBePicked());
         }
         finally { Clear(); }
     }

@@ -67,6 +67,14 @@ public class InteractionMenuHudTests
             Escape();
             Assert.False(InventoryGui.IsVisible());
 
+            // The menu's own "Open Dues Chest" closes the menu in the pass that draws it.
+            Use(hall);
+            PlayerLoop.Click("Open Dues Chest");
+            Assert.DoesNotContain("Exception", TestWorld.Logged(() => PlayerLoop.Run(0.3f)));
+            Assert.Same(chest, InventoryGui.instance.m_currentContainer);
+            Assert.False(Shows(UnionTitle));
+            Escape();
+
             // Once it was shown and closed, the chest refuses an open nobody asked for with Shift+E.
             hall.GetComponent<ZNetView>().InvokeRPC("RequestOpen", P.GetPlayerID());
             PlayerLoop.Run(0.3f);

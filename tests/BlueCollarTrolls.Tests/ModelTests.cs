@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace BlueCollarTrolls.Tests;
@@ -20,6 +25,69 @@ public class ModelTests
         Renderer[] all = worker.GetComponentsInChildren<Renderer>(true);
         Assert.Contains(all, r => r != hider.Keep && !r.enabled);
         Assert.Equal(new[] { hider.Keep }, all.Where(r => r.enabled));
+    }
+
+    // A shipped GLB as another exporter writes it: its JSON edited, data appended to its BIN chunk.
+    private static byte[] Glb(string file, Action<JObject, List<byte>> edit)
+    {
+        byte[] src = File.ReadAllBytes(Path.Combine(BlueCollarTrollsPlugin.PluginDirectory, "models", file));
+        int jsonLen = BitConverter.ToInt32(src, 12);
+        JObject json = JObject.Parse(Encoding.UTF8.GetString(src, 20, jsonLen));
+        var bin = src.Skip(28 + jsonLen).Take(BitConverter.ToInt32(src, 20 + jsonLen)).ToList();
+        edit(json, bin);
+        byte[] text = Encoding.UTF8.GetBytes(json.ToString(Newtonsoft.Json.Formatting.None));
+        text = text.Concat(Enumerable.Repeat((byte)' ', (4 - text.Length % 4) % 4)).ToArray();
+        bin.AddRange(new byte[(4 - bin.Count % 4) % 4]);
+        var glb = new List<byte>(src.Take(8));
+        glb.AddRange(BitConverter.GetBytes(28 + text.Length + bin.Count));
+        glb.AddRange(BitConverter.GetBytes(text.Length));
+        glb.AddRange(src.Skip(16).Take(4));
+        glb.AddRange(text);
+        glb.AddRange(BitConverter.GetBytes(bin.Count));
+        glb.AddRange(src.Skip(24 + jsonLen).Take(4));
+        glb.AddRange(bin);
+        return glb.ToArray();
+    }
+
+    // Appends data to the BIN chunk as a new buffer view and returns its index.
+    private static int AddView(JObject json, List<byte> bin, IEnumerable<byte> data)
+    {
+        var views = (JArray)json["bufferViews"];
+        int start = bin.Count;
+        bin.AddRange(data);
+        views.Add(new JObject { ["buffer"] = 0, ["byteOffset"] = start, ["byteLength"] = bin.Count - start });
+        return views.Count - 1;
+    }
+
+    [Fact]
+    public void A_glb_buffer_view_without_its_optional_byte_offset_reads_from_zero()
+    {
+        Assert.True(UnionHallModel.TryLoadFirstMesh(Glb("ClaimStake.glb", (_, _) => { }), out Mesh expected, out _));
+        byte[] file = Glb("ClaimStake.glb", (json, _) => ((JObject)json["bufferViews"][0]).Remove("byteOffset"));
+        Assert.True(UnionHallModel.TryLoadFirstMesh(file, out Mesh mesh, out _));
+        Assert.Equal(expected.vertices, mesh.vertices);
+    }
+
+    [Fact]
+    public void Skinned_models_read_16_bit_joint_indices_as_well_as_8_bit_ones()
+    {
+        // union_rep.glb bound to two joints, Spine and LeftForeArm; every vertex follows the forearm (joint 1).
+        Func<bool, byte[]> variant = wide => Glb("union_rep.glb", (json, bin) =>
+        {
+            json["skins"][0]["joints"] = new JArray(1, 2);
+            float[] identity = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+            json["accessors"][6]["bufferView"] = AddView(json, bin, identity.Concat(identity).SelectMany(BitConverter.GetBytes));
+            json["accessors"][6]["count"] = 2;
+            IEnumerable<byte> joints = Enumerable.Repeat(new byte[] { 1, 0, 0, 0 }, 24).SelectMany(j => j);
+            if (wide) joints = joints.SelectMany(j => BitConverter.GetBytes((ushort)j));
+            json["accessors"][3]["bufferView"] = AddView(json, bin, joints);
+            json["accessors"][3]["componentType"] = wide ? 5123 : 5121;
+        });
+        UnionRepModel.Clip narrow = UnionRepModel.Clip.Load(variant(false)), wide = UnionRepModel.Clip.Load(variant(true));
+        Vector3[] a = new Vector3[narrow.VertCount], b = new Vector3[wide.VertCount], n = new Vector3[narrow.VertCount];
+        narrow.Skin(0.5f, a, n, true);
+        wide.Skin(0.5f, b, n, true);
+        Assert.Equal(a, b);
     }
 
     private static void AssertNear(Vector3 expected, Vector3 actual) =>

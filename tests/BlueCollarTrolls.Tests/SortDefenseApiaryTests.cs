@@ -31,7 +31,8 @@ public class SortDefenseApiaryTests
     {
         try
         {
-            Inventory dues = Hall(new Vector3(0f, 0f, -1000f), TrolwardKind.Sorting).GetComponent<Container>().GetInventory();
+            Trolward ward = Hall(new Vector3(0f, 0f, -1000f), TrolwardKind.Sorting);
+            Inventory dues = ward.GetComponent<Container>().GetInventory();
             Inventory near = Chest(new Vector3(5f, 0f, -1000f), "Wood", 10);
             Inventory far = Chest(new Vector3(-8f, 0f, -1000f), "Wood", 7);
             far.AddItem(ZNetScene.instance.GetPrefab("Stone"), 4);
@@ -41,6 +42,11 @@ public class SortDefenseApiaryTests
             Assert.Equal((0, 4), (near.CountItems("$item_stone"), far.CountItems("$item_stone")));   // only stacks the chest already holds
             Assert.True(drop == null);
             Assert.Equal(1, dues.CountItems("$item_wood"));   // the drop went to the dues chest, which is never sorted
+
+            // Sorted, and nothing lies about: a hive's "Default" collider is no drop to haul.
+            TestWorld.Place("Beehive", new Vector3(10f, 0f, -1000f));
+            PlayerLoop.Run(2f, 0.25f);
+            Assert.Equal("IDLE", ward.GetContractData().StatusText);
         }
         finally { TestWorld.Clear(); }
     }

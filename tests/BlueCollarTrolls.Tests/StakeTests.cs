@@ -85,6 +85,25 @@ public class StakeTests
         finally { Remove(stake); }
     }
 
+    [Fact]
+    public void A_collector_handed_to_this_client_takes_up_the_cargo_its_last_owner_synced()
+    {
+        GameObject stake = null;
+        try
+        {
+            TestWorld.Hall(new Vector3(3400f, 0f, 0f), out _);
+            stake = TestWorld.Place("BCT_CollectorStake", new Vector3(3460f, 0f, 0f));
+            ZDO zdo = stake.GetComponent<ZNetView>().GetZDO();
+            zdo.SetOwner(ZDOMan.GetSessionID() + 1);   // another player's collector while this client loads it
+            PlayerLoop.Run(1f, 0.2f);
+            zdo.Set("bct_col_cargo", "Wood,7,1,0,0,0");   // what that owner's blimp carries home
+            zdo.SetOwner(ZDOMan.GetSessionID());
+            PlayerLoop.Run(15f, 0.2f);
+            Assert.Equal(7, FindHold(stake.GetComponent<Sign>().GetHoverName()).GetInventory().CountItems("$item_wood"));
+        }
+        finally { Remove(stake); }
+    }
+
     // Removes a collector stake as the hammer does, which takes its hold along.
     private static void Remove(GameObject stake)
     {

@@ -89,6 +89,15 @@ public class UnionHallCrewTests
             Assert.Equal((axe.m_shared.m_name, "0"), (seated.m_shared.m_name, Seat(seated)));
             Assert.Same(seated, ward.EquippedTool);
             Assert.DoesNotContain(player.GetInventory().GetAllItems(), i => i.m_shared.m_name == axe.m_shared.m_name);
+
+            // Another player owns the hall: "Take back" gives this player the axe and leaves the owner's chest to the owner.
+            zdo.SetOwner(ZDOMan.GetSessionID() + 1);
+            PlayerLoop.Click("Take back");
+            PlayerLoop.Frame(0.1f);
+            Assert.Contains(player.GetInventory().GetAllItems(), i => i.m_shared.m_name == axe.m_shared.m_name);
+            Assert.Same(seated, chest.GetInventory().GetAllItems().Single());
+            zdo.SetOwner(ZDOMan.GetSessionID());
+            player.GetInventory().RemoveItem(axe.m_shared.m_name, 1);
         }
         finally
         {

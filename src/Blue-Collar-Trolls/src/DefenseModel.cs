@@ -163,8 +163,8 @@ namespace BlueCollarTrolls
                     for (int i = 0; i < animations.Count; i++)
                     {
                         var name = (string)((JObject)animations[i])["name"];
-                        if (string.Equals(name, namePart,
-                            System.StringComparison.OrdinalIgnoreCase)) return i;
+                        if (name != null && name.IndexOf(namePart,
+                            System.StringComparison.OrdinalIgnoreCase) >= 0) return i;
                     }
                     return -1;
                 }
@@ -256,6 +256,9 @@ namespace BlueCollarTrolls
         {
             if (m_axe != null) m_axe.gameObject.SetActive(false);
         }
+
+        // A mesh made at runtime is not freed with its object.
+        private void OnDestroy() { if (m_mesh != null) Destroy(m_mesh); }
 
         private void Update()
         {

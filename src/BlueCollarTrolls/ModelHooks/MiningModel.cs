@@ -147,7 +147,7 @@ namespace BlueCollarTrolls
                     {
                         var nameToken = ((JObject)anims[i])["name"];
                         string name = nameToken != null ? nameToken.Value<string>() : "";
-                        if (string.Equals(name, namePart, StringComparison.OrdinalIgnoreCase))
+                        if (name.IndexOf(namePart, StringComparison.OrdinalIgnoreCase) >= 0)
                             return i;
                     }
                     return -1;
@@ -232,6 +232,9 @@ namespace BlueCollarTrolls
         {
             if (m_axe != null) m_axe.gameObject.SetActive(false);
         }
+
+        // A mesh made at runtime is not freed with its object.
+        private void OnDestroy() { if (m_mesh != null) Destroy(m_mesh); }
 
         private void Update()
         {

@@ -691,6 +691,14 @@ namespace BlueCollarTrolls
             {
                 ClearSeatTag(current);
                 playerInv.AddItem(current.Clone());
+                // Not the hall's owner: the owner takes the tool out of its chest.
+                ZNetView owner = OwnerView;
+                if (owner != null && owner.IsValid() && !owner.IsOwner())
+                {
+                    owner.InvokeRPC("BCT_TakeTool", $"{m_seatIndex}|{PrefabNameOf(current)}");
+                    player.Message(MessageHud.MessageType.Center, "Retrieved " + GetEquippedToolName() + " from " + WorkerName + "!");
+                    return true;
+                }
                 larderInv.RemoveItem(current);
 
                 string toolName = GetEquippedToolName();
@@ -1028,6 +1036,9 @@ namespace BlueCollarTrolls
                     m_target = null;
                     m_targetCollider = null;
                     m_working = false;
+                    m_farmingPlot = null;
+                    m_farmingSlot = -1;
+                    m_farmingIsPlanting = false;
                 }
 
                 if (m_target == null && m_scanTimer <= 0f)
@@ -1579,6 +1590,9 @@ namespace BlueCollarTrolls
                     m_target = null;
                     m_targetCollider = null;
                     m_working = false;
+                    m_farmingPlot = null;
+                    m_farmingSlot = -1;
+                    m_farmingIsPlanting = false;
                 }
                 return;
             }
@@ -2023,6 +2037,7 @@ namespace BlueCollarTrolls
             try
             {
                 m_nview.Register<string>("BCT_GiveTool", RPC_GiveTool);
+                m_nview.Register<string>("BCT_TakeTool", RPC_TakeTool);
             }
             catch (Exception ex)
             {
@@ -2044,6 +2059,24 @@ namespace BlueCollarTrolls
             Trolward seat = GetSeat(seatIndex);
             if (seat == null) seat = this;
             seat.AcceptGivenTool(parts[1], quality, durability, variant);
+        }
+
+        private void RPC_TakeTool(long sender, string payload)
+        {
+            if (m_nview == null || !m_nview.IsOwner() || string.IsNullOrEmpty(payload)) return;
+            string[] parts = payload.Split('|');
+            if (parts.Length < 2 || !int.TryParse(parts[0], out int seatIndex)) return;
+
+            Trolward seat = GetSeat(seatIndex);
+            ItemDrop.ItemData tool = seat.m_tool;
+            Inventory inv = seat.m_larder != null ? seat.m_larder.GetInventory() : null;
+            if (tool == null || inv == null || PrefabNameOf(tool) != parts[1]) return;
+            ClearSeatTag(tool);
+            inv.RemoveItem(tool);
+            seat.m_tool = null;
+            seat.RememberGear(null);
+            seat.ApplyToolVisual();
+            seat.SaveLarder();
         }
 
         private void AcceptGivenTool(string prefabName, int quality, float durability, int variant)
@@ -2217,7 +2250,15 @@ namespace BlueCollarTrolls
         private int CountDroppedItems()
         {
             float range = Settings != null ? Settings.Range.Value : 30f;
-            return FillOverlap(ref s_dropHits, transform.position, range, GetItemMask());
+            int count = FillOverlap(ref s_dropHits, transform.position, range, GetItemMask());
+            // The mask takes in "Default" too: count only what is a drop lying there.
+            int drops = 0;
+            for (int i = 0; i < count; i++)
+            {
+                ItemDrop drop = s_dropHits[i] != null ? s_dropHits[i].GetComponentInParent<ItemDrop>() : null;
+                if (drop != null && drop.m_itemData != null && !drop.m_itemData.m_pickedUp) drops++;
+            }
+            return drops;
         }
 
         public Container FindNearestVault(out string vaultName, out float dist)

@@ -301,6 +301,12 @@ public class UnionGui : MonoBehaviour
             OpenDuesChest();
         }
         GUILayout.EndHorizontal();
+        // Opening the chest closed the menu: nothing is left to draw this pass.
+        if (m_ward == null)
+        {
+            GUILayout.EndArea();
+            return;
+        }
         GUILayout.Space(4f);
 
         if (m_selectedTab == 0)
