@@ -1,5 +1,5 @@
 // Stand-in for the ELVOTIA Hub mod's shared hall window (the mod is not available here):
-// other mods register tabs by reflection (see src/kit/HallClient.cs); the hub draws the open one.
+// other mods register tabs by reflection (see src/MyMods/HallClient.cs); the hub draws the open one.
 using System;
 using System.Collections.Generic;
 using System.Linq;
