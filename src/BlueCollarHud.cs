@@ -175,10 +175,10 @@ namespace BlueCollarTrolls
             Vector2 mousePos = GuiMouse();
             bool uiReady = WantsCursor || cursorUnlocked || UnionGui.IsOpen;
             Event evt = Event.current;
-            bool pressedInside = evt != null && evt.type == EventType.MouseDown && evt.button == 0;
+            bool leftPressed = evt != null && evt.type == EventType.MouseDown && evt.button == 0;
             bool releasedAnywhere = evt != null && evt.type == EventType.MouseUp && evt.button == 0;
 
-            if (!s_isDragging && uiReady && pressedInside)
+            if (!s_isDragging && uiReady && leftPressed)
             {
                 if (dragHandleRect.Contains(mousePos) && !detBtnRect.Contains(mousePos) && !globBtnRect.Contains(mousePos))
                 {
@@ -343,25 +343,25 @@ namespace BlueCollarTrolls
                 GUI.Label(new Rect(x + 6f * scale, textY2, w - 12f * scale, 17f * scale), toolTxt, s_textStyle);
 
                 float textY3 = textY2 + 17f * scale;
-                string seedsTxt = "";
-                if (d.Kind == 2 || d.Kind == 5)
+                string infoTxt = "";
+                if (d.Kind == (int)TrolwardKind.Farming || d.Kind == (int)TrolwardKind.Gradener)
                 {
-                    seedsTxt = "🌱 Seeds: " + d.SeedsInfo;
+                    infoTxt = "🌱 Seeds: " + d.SeedsInfo;
                 }
-                else if (d.Kind == 6)
+                else if (d.Kind == (int)TrolwardKind.Apiary)
                 {
-                    seedsTxt = "🍯 Apiary: " + d.HoneyInfo;
+                    infoTxt = "🍯 Apiary: " + d.HoneyInfo;
                 }
-                else if (d.Kind == 3)
+                else if (d.Kind == (int)TrolwardKind.Sorting)
                 {
-                    seedsTxt = "📦 Hauling & Sorting Active";
+                    infoTxt = "📦 Hauling & Sorting Active";
                 }
                 else
                 {
-                    seedsTxt = $"🏛\uFE0F Dues Chest: {d.StockCount} items in stock";
+                    infoTxt = $"🏛\uFE0F Dues Chest: {d.StockCount} items in stock";
                 }
-                s_textStyle.normal.textColor = seedsTxt.Contains("Needs") ? ColYellow : ColWhite;
-                GUI.Label(new Rect(x + 6f * scale, textY3, w - 12f * scale, 17f * scale), seedsTxt, s_textStyle);
+                s_textStyle.normal.textColor = infoTxt.Contains("Needs") ? ColYellow : ColWhite;
+                GUI.Label(new Rect(x + 6f * scale, textY3, w - 12f * scale, 17f * scale), infoTxt, s_textStyle);
 
                 float textY4 = textY3 + 17f * scale;
                 string vaultStr = d.VaultConnected ? $" · 🏛\uFE0F Vault: {d.VaultName}" : "";

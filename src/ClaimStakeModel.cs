@@ -45,8 +45,7 @@ public static class ClaimStakeModel
         Transform existing = stake.transform.Find(VisualName);
         if (existing != null)
         {
-            Renderer r = existing.GetComponent<Renderer>();
-            Repair(r);
+            Repair(existing.GetComponent<Renderer>());
             HideVanillaSign(stake, existing);
             return;
         }
@@ -95,7 +94,7 @@ public static class ClaimStakeModel
         Texture tex =
             renderer.sharedMaterial != null
                 ? renderer.sharedMaterial.mainTexture
-                : (Texture)s_diffuse;
+                : s_diffuse;
         renderer.sharedMaterial = CollectorModel.AlbedoMaterial(tex as Texture2D, "ClaimStake");
     }
 

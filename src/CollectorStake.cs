@@ -59,18 +59,18 @@ namespace BlueCollarTrolls
         public float Fuel { get { return m_fuel; } }
         public float ShownFuel { get { return StoredFuel(); } }
         public bool CanAcceptFood { get { return IsOwner && m_fuelStable && m_fuel < Cap(); } }
-        public float Radius { get { float fallback = BlueCollarTrollsPlugin.CollectorRadius != null ? BlueCollarTrollsPlugin.CollectorRadius.Value : 40f; ZDO yard = Zdo; if (yard == null) { return Mathf.Clamp(fallback, 10f, 80f); } float mine = yard.GetFloat(RadiusKey, fallback); if (mine <= 0f) { mine = fallback; } return Mathf.Clamp(mine, 10f, 80f); } }
-        public void SetRadius(float value) { ClaimOwner(); ZDO yard = Zdo; if (yard != null) { yard.Set(RadiusKey, Mathf.Clamp(value, 10f, 80f)); } }
-        public float Facing { get { ZDO yard = Zdo; return Mathf.Repeat((yard != null ? yard.GetFloat(FaceKey, 0f) : 0f) + 180f, 360f) - 180f; } }
+        public float Radius { get { float fallback = BlueCollarTrollsPlugin.CollectorRadius != null ? BlueCollarTrollsPlugin.CollectorRadius.Value : 40f; ZDO zdo = Zdo; if (zdo == null) { return Mathf.Clamp(fallback, 10f, 80f); } float stored = zdo.GetFloat(RadiusKey, fallback); if (stored <= 0f) { stored = fallback; } return Mathf.Clamp(stored, 10f, 80f); } }
+        public void SetRadius(float value) { ClaimOwner(); ZDO zdo = Zdo; if (zdo != null) { zdo.Set(RadiusKey, Mathf.Clamp(value, 10f, 80f)); } }
+        public float Facing { get { ZDO zdo = Zdo; return Mathf.Repeat((zdo != null ? zdo.GetFloat(FaceKey, 0f) : 0f) + 180f, 360f) - 180f; } }
         public void NudgeFacing(float delta) { float next = Mathf.Repeat(Facing + delta + 180f, 360f) - 180f; SetLook(next, ModelScale, Sit); }
-        public float ModelScale { get { ZDO yard = Zdo; float raw = yard != null ? yard.GetFloat(ScaleKey, 1f) : 1f; if (raw < 0.2f) { raw = 1f; } return Mathf.Clamp(raw, 0.4f, 2.5f); } }
-        public string Id { get { ZDO yard = Zdo; return yard == null ? "" : yard.m_uid.ToString(); } }
-        public float Sit { get { ZDO yard = Zdo; return yard == null ? 0f : Mathf.Clamp(yard.GetFloat(SitKey, 0f), -2f, 4f); } }
+        public float ModelScale { get { ZDO zdo = Zdo; float raw = zdo != null ? zdo.GetFloat(ScaleKey, 1f) : 1f; if (raw < 0.2f) { raw = 1f; } return Mathf.Clamp(raw, 0.4f, 2.5f); } }
+        public string Id { get { ZDO zdo = Zdo; return zdo == null ? "" : zdo.m_uid.ToString(); } }
+        public float Sit { get { ZDO zdo = Zdo; return zdo == null ? 0f : Mathf.Clamp(zdo.GetFloat(SitKey, 0f), -2f, 4f); } }
         public void SetLook(float face, float scale, float sit)
         {
             ClaimOwner();
-            ZDO yard = Zdo;
-            if (yard == null)
+            ZDO zdo = Zdo;
+            if (zdo == null)
             {
                 return;
             }
@@ -81,10 +81,10 @@ namespace BlueCollarTrolls
             }
             float clampedScale = Mathf.Clamp(Mathf.Round(scale * 100f) / 100f, 0.4f, 2.5f);
             float clampedSit = Mathf.Clamp(sit, -2f, 4f);
-            yard.Set(FaceKey, wrapped);
-            yard.Set(ScaleKey, clampedScale);
-            yard.Set(SitKey, clampedSit);
-            LookMemory.SaveCollector(yard.m_uid.ToString(), wrapped, clampedScale, clampedSit);
+            zdo.Set(FaceKey, wrapped);
+            zdo.Set(ScaleKey, clampedScale);
+            zdo.Set(SitKey, clampedSit);
+            LookMemory.SaveCollector(zdo.m_uid.ToString(), wrapped, clampedScale, clampedSit);
         }
         public void NudgeScale(float delta) { SetLook(Facing, ModelScale + delta, Sit); }
         public string DisplayName
@@ -96,17 +96,17 @@ namespace BlueCollarTrolls
                 {
                     return signText.Trim();
                 }
-                ZDO yard = Zdo;
-                string mine = yard != null ? yard.GetString(NameKey, "") : "";
-                return string.IsNullOrWhiteSpace(mine) ? "Collector" : mine.Trim();
+                ZDO zdo = Zdo;
+                string stored = zdo != null ? zdo.GetString(NameKey, "") : "";
+                return string.IsNullOrWhiteSpace(stored) ? "Collector" : stored.Trim();
             }
         }
         public string StatusText
         {
             get
             {
-                ZDO yard = Zdo;
-                Phase phase = yard != null ? (Phase)yard.GetInt(PhaseKey, (int)Phase.Home) : m_phase;
+                ZDO zdo = Zdo;
+                Phase phase = zdo != null ? (Phase)zdo.GetInt(PhaseKey, (int)Phase.Home) : m_phase;
                 switch (phase)
                 {
                     case Phase.Out: return "Flying out";
@@ -192,13 +192,13 @@ namespace BlueCollarTrolls
         }
         public void RemoveLinkedChest()
         {
-            ZDO yard = Zdo;
-            if (yard == null || ZNetScene.instance == null)
+            ZDO zdo = Zdo;
+            if (zdo == null || ZNetScene.instance == null)
             {
                 return;
             }
-            ZDOID id = yard.GetZDOID(ChestKey);
-            yard.Set(ChestKey, ZDOID.None);
+            ZDOID id = zdo.GetZDOID(ChestKey);
+            zdo.Set(ChestKey, ZDOID.None);
             if (id.IsNone())
             {
                 return;
@@ -206,17 +206,17 @@ namespace BlueCollarTrolls
             GameObject host = ZNetScene.instance.FindInstance(id);
             if (host != null && host != gameObject)
             {
-                ZNetView owed = host.GetComponent<ZNetView>();
-                if (owed != null)
+                ZNetView chestView = host.GetComponent<ZNetView>();
+                if (chestView != null)
                 {
-                    owed.Destroy();
+                    chestView.Destroy();
                     return;
                 }
             }
-            ZDO owedZdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
-            if (owedZdo != null && ZDOMan.instance != null)
+            ZDO chestZdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
+            if (chestZdo != null && ZDOMan.instance != null)
             {
-                ZDOMan.instance.DestroyZDO(owedZdo);
+                ZDOMan.instance.DestroyZDO(chestZdo);
             }
         }
 
@@ -330,8 +330,8 @@ namespace BlueCollarTrolls
             m_fuel = seed;
             m_fuelSeen = seed;
             m_fuelLoaded = true;
-            Vector3 magnetHome = m_zdo.GetVec3(PosKey, DockAt(HomePoint()));
-            m_pos = magnetHome.sqrMagnitude >= 0.01f ? magnetHome : DockAt(HomePoint());
+            Vector3 savedPos = m_zdo.GetVec3(PosKey, DockAt(HomePoint()));
+            m_pos = savedPos.sqrMagnitude >= 0.01f ? savedPos : DockAt(HomePoint());
             m_yaw = m_zdo.GetFloat(YawKey, transform.eulerAngles.y);
             m_phase = (Phase)m_zdo.GetInt(PhaseKey, (int)Phase.Home);
             LoadCargo();
@@ -493,18 +493,17 @@ namespace BlueCollarTrolls
             {
                 return;
             }
-            ItemDrop.ItemData keep = drop.m_itemData.Clone();
-            m_cargo.Add(keep);
+            m_cargo.Add(drop.m_itemData.Clone());
             m_targetDrop = drop.GetInstanceID();
             WriteCargo();
-            ZNetView owe = drop.GetComponent<ZNetView>();
-            if (owe != null && owe.IsValid())
+            ZNetView dropView = drop.GetComponent<ZNetView>();
+            if (dropView != null && dropView.IsValid())
             {
-                if (!owe.IsOwner())
+                if (!dropView.IsOwner())
                 {
-                    owe.ClaimOwnership();
+                    dropView.ClaimOwnership();
                 }
-                owe.Destroy();
+                dropView.Destroy();
             }
             else
             {
@@ -659,16 +658,16 @@ namespace BlueCollarTrolls
                 return;
             }
             Vector3 spot = ChestPoint();
-            GameObject gaining = Instantiate(prefab, spot, Quaternion.Euler(0f, transform.eulerAngles.y, 0f));
-            ZNetView hatched = gaining.GetComponent<ZNetView>();
-            if (hatched == null || !hatched.IsValid() || hatched.GetZDO() == null)
+            GameObject chestObject = Instantiate(prefab, spot, Quaternion.Euler(0f, transform.eulerAngles.y, 0f));
+            ZNetView chestView = chestObject.GetComponent<ZNetView>();
+            if (chestView == null || !chestView.IsValid() || chestView.GetZDO() == null)
             {
                 Jotunn.Logger.LogWarning("[Blue Collar Trolls] the collector chest did not create a world object.");
                 return;
             }
-            m_zdo.Set(ChestKey, hatched.GetZDO().m_uid);
+            m_zdo.Set(ChestKey, chestView.GetZDO().m_uid);
             Jotunn.Logger.LogInfo("[Blue Collar Trolls] collector stake spawned a hold beside the mooring.");
-            EnsureHoldInventory(gaining.GetComponent<Container>());
+            EnsureHoldInventory(chestObject.GetComponent<Container>());
         }
 
         private static void EnsureHoldInventory(Container chest)
@@ -683,8 +682,8 @@ namespace BlueCollarTrolls
             {
                 return;
             }
-            ZNetView hatched = chest.GetComponent<ZNetView>();
-            if (hatched == null || hatched.GetZDO() == null)
+            ZNetView view = chest.GetComponent<ZNetView>();
+            if (view == null || view.GetZDO() == null)
             {
                 return;
             }
@@ -736,12 +735,12 @@ namespace BlueCollarTrolls
                 FitHoldCollider(chest, made);
             }
             EnsureHoldInventory(chest.GetComponent<Container>());
-            Container fancy = chest.GetComponent<Container>();
-            if (fancy != null)
+            Container container = chest.GetComponent<Container>();
+            if (container != null)
             {
-                fancy.m_name = DisplayName + " hold";
-                fancy.m_open = null;
-                fancy.m_closed = null;
+                container.m_name = DisplayName + " hold";
+                container.m_open = null;
+                container.m_closed = null;
             }
             StripChestBody(chest, pad);
             CollectorModel.EnsureMaterial(pad.gameObject);
@@ -763,10 +762,10 @@ namespace BlueCollarTrolls
 
         private static void StripChestBody(GameObject host, Transform pad)
         {
-            MeshRenderer face = host.GetComponent<MeshRenderer>();
-            if (face != null)
+            MeshRenderer meshRenderer = host.GetComponent<MeshRenderer>();
+            if (meshRenderer != null)
             {
-                face.enabled = false;
+                meshRenderer.enabled = false;
             }
             MeshFilter mesh = host.GetComponent<MeshFilter>();
             if (mesh != null)
@@ -781,12 +780,12 @@ namespace BlueCollarTrolls
             List<GameObject> shed = new List<GameObject>();
             for (int i = 0; i < host.transform.childCount; i++)
             {
-                Transform keep = host.transform.GetChild(i);
-                if (keep == null || keep == pad || keep.name == "landing_pad")
+                Transform child = host.transform.GetChild(i);
+                if (child == null || child == pad || child.name == "landing_pad")
                 {
                     continue;
                 }
-                shed.Add(keep.gameObject);
+                shed.Add(child.gameObject);
             }
             for (int i = 0; i < shed.Count; i++)
             {
@@ -818,22 +817,22 @@ namespace BlueCollarTrolls
                 }
                 bodies[i].enabled = false;
             }
-            BoxCollider wall = chest.GetComponent<BoxCollider>();
-            if (wall == null)
+            BoxCollider box = chest.GetComponent<BoxCollider>();
+            if (box == null)
             {
-                wall = chest.AddComponent<BoxCollider>();
+                box = chest.AddComponent<BoxCollider>();
             }
-            wall.enabled = true;
+            box.enabled = true;
             Vector3 scale = chest.transform.lossyScale;
             float sx = Mathf.Abs(scale.x) < 0.01f ? 1f : Mathf.Abs(scale.x);
             float sy = Mathf.Abs(scale.y) < 0.01f ? 1f : Mathf.Abs(scale.y);
             float sz = Mathf.Abs(scale.z) < 0.01f ? 1f : Mathf.Abs(scale.z);
-            wall.center = chest.transform.InverseTransformPoint(span.center);
-            wall.size = new Vector3(span.size.x / sx, span.size.y / sy, span.size.z / sz);
+            box.center = chest.transform.InverseTransformPoint(span.center);
+            box.size = new Vector3(span.size.x / sx, span.size.y / sy, span.size.z / sz);
             Collider[] strays = chest.GetComponentsInChildren<Collider>(true);
             for (int i = 0; i < strays.Length; i++)
             {
-                if (strays[i] == null || strays[i] == wall)
+                if (strays[i] == null || strays[i] == box)
                 {
                     continue;
                 }
@@ -903,9 +902,9 @@ namespace BlueCollarTrolls
             {
                 return;
             }
-            Vector3 they = RemotePos();
+            Vector3 remotePos = RemotePos();
             float theirYaw = m_zdo.GetFloat(YawKey, m_blimp.transform.eulerAngles.y);
-            m_blimp.transform.position = Vector3.Lerp(m_blimp.transform.position, they, 1f - Mathf.Exp(-8f * dt));
+            m_blimp.transform.position = Vector3.Lerp(m_blimp.transform.position, remotePos, 1f - Mathf.Exp(-8f * dt));
             float blend = 1f - Mathf.Exp(-8f * dt);
             Quaternion goal = Quaternion.Euler(0f, theirYaw + Facing, 0f);
             m_blimp.transform.rotation = Quaternion.Slerp(m_blimp.transform.rotation, goal, blend);
@@ -1140,8 +1139,7 @@ namespace BlueCollarTrolls
             {
                 return 0.6f;
             }
-            Transform chest = hold.transform;
-            CollectorPadLights deck = chest.GetComponentInChildren<CollectorPadLights>();
+            CollectorPadLights deck = hold.GetComponentInChildren<CollectorPadLights>();
             if (deck == null || deck.DeckHeight < 0.05f)
             {
                 return 0.6f;
@@ -1207,14 +1205,14 @@ namespace BlueCollarTrolls
         }
         private string ReadSignText()
         {
-            Sign yard = GetComponent<Sign>();
-            if (yard == null)
+            Sign sign = GetComponent<Sign>();
+            if (sign == null)
             {
                 return "";
             }
             try
             {
-                return yard.GetText() ?? "";
+                return sign.GetText() ?? "";
             }
             catch
             {

@@ -671,7 +671,7 @@ public class UnionGui : MonoBehaviour
             GUI.backgroundColor = Color.white;
         }
 
-        if (count < 4)
+        if (count < Trolward.MaxCrew)
         {
             GUI.backgroundColor = new Color(0.45f, 0.7f, 1f);
             if (GUILayout.Button("+ Hire", GUILayout.Width(80f), GUILayout.Height(26f)) && m_ward.HireTroll())
@@ -688,8 +688,7 @@ public class UnionGui : MonoBehaviour
             GUI.backgroundColor = new Color(0.9f, 0.4f, 0.3f);
             if (GUILayout.Button("Dismiss " + seat.WorkerName, GUILayout.Height(22f)))
             {
-                int dismissed = seat.SeatIndex;
-                m_ward.DismissSeat(dismissed);
+                m_ward.DismissSeat(seat.SeatIndex);
                 if (m_selectedSeat >= m_ward.SeatCount) m_selectedSeat = m_ward.SeatCount - 1;
             }
             GUI.backgroundColor = Color.white;
@@ -751,7 +750,7 @@ public class UnionGui : MonoBehaviour
 
     private void DrawPlotsTab()
     {
-        float range = BlueCollarTrollsPlugin.Settings[2].Range.Value;
+        float range = BlueCollarTrollsPlugin.Settings[(int)TrolwardKind.Farming].Range.Value;
         Vector3 trolwardPos = m_ward.transform.position;
 
         // Collect nearby plots
@@ -806,7 +805,7 @@ public class UnionGui : MonoBehaviour
         GUILayout.Label($"<b>Growing:</b> <color=#ffdd66>{plot.SelectionLabel}</color>");
         GUILayout.Space(2f);
         // Every option for this kind of plot is offered.
-        DrawGrowOptions(plot, columns: plot.Kind == default(FarmPlot.PlotKind) ? 4 : 2, height: 22f);
+        DrawGrowOptions(plot, columns: plot.Kind == FarmPlot.PlotKind.Normal ? 4 : 2, height: 22f);
 
         GUILayout.EndVertical();
     }
@@ -822,10 +821,10 @@ public class UnionGui : MonoBehaviour
 
         GUILayout.BeginArea(new Rect(x + 16f, y + 16f, width - 32f, height - 32f));
 
-        string kindIcon = m_targetPlot.Kind == FarmPlot.PlotKind.Garden ? "🌿 GARDEN BED" :
+        string kindTitle = m_targetPlot.Kind == FarmPlot.PlotKind.Garden ? "🌿 GARDEN BED" :
                           (m_targetPlot.Kind == FarmPlot.PlotKind.Tree ? "🌲 TREE PLOT" : "🌾 FARM PLOT");
 
-        GUILayout.Label($"<b><size=18><color=#ffd700>{kindIcon}</color></size></b>");
+        GUILayout.Label($"<b><size=18><color=#ffd700>{kindTitle}</color></size></b>");
         GUILayout.Space(8f);
 
         // Nickname field in single mode
