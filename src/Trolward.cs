@@ -114,7 +114,7 @@ namespace BlueCollarTrolls
         private float m_toolTimer;
         private string m_lastGripLog;
         private Transform m_handBone;
-        private GameObject m_handAxe;
+        private GameObject m_handTool;
         private string m_handToolTag;
         private bool m_loggedBoneDiag;
         private bool m_loggedNoVisual;
@@ -460,11 +460,11 @@ namespace BlueCollarTrolls
         internal static void SafeDestroyWorker(ref GameObject go)
         {
             if (go == null) return;
-            GameObject item = go;
+            GameObject worker = go;
             go = null;
             try
             {
-                ZNetView nview = item.GetComponent<ZNetView>();
+                ZNetView nview = worker.GetComponent<ZNetView>();
                 if (nview != null && nview.GetZDO() != null)
                 {
                     ZDO zdo = nview.GetZDO();
@@ -478,11 +478,11 @@ namespace BlueCollarTrolls
 
             if (ZNetScene.instance != null)
             {
-                ZNetScene.instance.Destroy(item);
+                ZNetScene.instance.Destroy(worker);
             }
             else
             {
-                UnityEngine.Object.Destroy(item);
+                UnityEngine.Object.Destroy(worker);
             }
         }
 
@@ -1223,10 +1223,10 @@ namespace BlueCollarTrolls
             // A hungrier owned collector stake nearby is fed from the hall's box instead.
             if (IsUnionHall)
             {
-                CollectorStake tab = CollectorStake.HungriestOwned(transform.position);
-                if (tab != null && (hungriest == null || tab.Fuel < hungriest.m_fuel))
+                CollectorStake hungryStake = CollectorStake.HungriestOwned(transform.position);
+                if (hungryStake != null && (hungriest == null || hungryStake.Fuel < hungriest.m_fuel))
                 {
-                    tab.EatFrom(m_larder);
+                    hungryStake.EatFrom(m_larder);
                     return;
                 }
             }
@@ -1545,7 +1545,7 @@ namespace BlueCollarTrolls
         /// Sends a target the troll is walking to but cannot reach into a cooldown
         /// instead of re-picking it every ChaseTimeout seconds.
         /// </summary>
-        private void BlacklistItem(Component damageable)
+        private void BlacklistTarget(Component damageable)
         {
             string id = GetTargetId(damageable);
             if (!string.IsNullOrEmpty(id)) m_targetBlacklist[id] = Time.time + 30f;
@@ -1585,7 +1585,7 @@ namespace BlueCollarTrolls
                 // reach in time is set aside for a while.
                 if (m_chaseTimer > ChaseTimeout)
                 {
-                    BlacklistItem(m_target);
+                    BlacklistTarget(m_target);
                     Log("chase timeout, dropping target " + Label(m_target) + " (id " + GetTargetId(m_target) + ")");
                     m_target = null;
                     m_targetCollider = null;
@@ -1614,8 +1614,7 @@ namespace BlueCollarTrolls
         {
             if (target == null) return;
             if (Settings == null) return;
-            Vector3 point = transform.position;
-            Vector3 dir = aimPoint - point;
+            Vector3 dir = aimPoint - transform.position;
             if (dir.sqrMagnitude < 0.001f) dir = transform.forward;
             dir = dir.normalized;
 
@@ -1868,7 +1867,7 @@ namespace BlueCollarTrolls
             ShowVanillaGrip();
             if (m_tool == null)
             {
-                DestroyHandAxe();
+                DestroyHandTool();
                 LumberPlayer lumber = m_troll != null ? m_troll.GetComponentInChildren<LumberPlayer>() : null;
                 if (lumber != null) lumber.ClearAxe();
                 MiningPlayer mining = m_troll != null ? m_troll.GetComponentInChildren<MiningPlayer>() : null;
@@ -1884,7 +1883,7 @@ namespace BlueCollarTrolls
             string toolTag = m_tool.m_shared.m_name + "|" + m_tool.m_quality;
             LumberPlayer lumberPlayer = m_troll.GetComponentInChildren<LumberPlayer>();
             if (lumberPlayer != null && lumberPlayer.HasAxe && m_handToolTag == toolTag) return;
-            if (m_handAxe != null && m_handAxe.activeSelf && m_handToolTag == toolTag && lumberPlayer == null) return;
+            if (m_handTool != null && m_handTool.activeSelf && m_handToolTag == toolTag && lumberPlayer == null) return;
 
             GameObject prefab = ResolveToolPrefab(m_tool);
             if (prefab == null)
@@ -1914,7 +1913,7 @@ namespace BlueCollarTrolls
 
             if (lumberPlayer != null && mesh != null)
             {
-                DestroyHandAxe();
+                DestroyHandTool();
                 m_handToolTag = toolTag;
                 lumberPlayer.SetAxe(mesh, materials, BlueCollarTrollsPlugin.AxeScale.Value);
                 Jotunn.Logger.LogInfo("[Blue Collar Trolls] " + KindName + " is holding '" + prefab.name + "' in the tree-troll hand.");
@@ -1924,7 +1923,7 @@ namespace BlueCollarTrolls
             MiningPlayer miningPlayer = m_troll.GetComponentInChildren<MiningPlayer>();
             if (miningPlayer != null && mesh != null)
             {
-                DestroyHandAxe();
+                DestroyHandTool();
                 m_handToolTag = toolTag;
                 miningPlayer.SetAxe(mesh, materials, BlueCollarTrollsPlugin.AxeScale.Value);
                 if (!m_loggedBoneDiag)
@@ -1938,7 +1937,7 @@ namespace BlueCollarTrolls
             DefensePlayer defensePlayer = m_troll.GetComponentInChildren<DefensePlayer>();
             if (defensePlayer != null && mesh != null)
             {
-                DestroyHandAxe();
+                DestroyHandTool();
                 m_handToolTag = toolTag;
                 defensePlayer.SetAxe(mesh, materials, BlueCollarTrollsPlugin.AxeScale.Value);
                 Jotunn.Logger.LogInfo("[Blue Collar Trolls] " + KindName + " is holding '" + prefab.name + "' in the defense-troll hand.");
@@ -1955,7 +1954,7 @@ namespace BlueCollarTrolls
                 return;
             }
 
-            DestroyHandAxe();
+            DestroyHandTool();
             m_handToolTag = toolTag;
             GameObject handTool = new GameObject("TrollAxe");
             handTool.layer = m_handBone.gameObject.layer;
@@ -1971,7 +1970,7 @@ namespace BlueCollarTrolls
             handTool.transform.localPosition = filter != null ? filter.transform.localPosition : Vector3.zero;
             handTool.transform.localRotation = filter != null ? filter.transform.localRotation : Quaternion.identity;
             handTool.transform.localScale = Vector3.one * HandToolFit.LocalScale(mesh, m_handBone, m_troll.transform, BlueCollarTrollsPlugin.AxeScale.Value);
-            m_handAxe = handTool;
+            m_handTool = handTool;
             if (!m_loggedBoneDiag)
             {
                 m_loggedBoneDiag = true;
@@ -2005,10 +2004,10 @@ namespace BlueCollarTrolls
             return null;
         }
 
-        private void DestroyHandAxe()
+        private void DestroyHandTool()
         {
-            if (m_handAxe != null) UnityEngine.Object.Destroy(m_handAxe);
-            m_handAxe = null;
+            if (m_handTool != null) UnityEngine.Object.Destroy(m_handTool);
+            m_handTool = null;
         }
 
         private ZNetView OwnerView => m_crewHall != null ? m_crewHall.m_nview : m_nview;
@@ -2448,7 +2447,7 @@ namespace BlueCollarTrolls
                 m_hasWork = false;
                 m_farmingPlot = null;
                 m_farmingSlot = -1;
-                DestroyHandAxe();
+                DestroyHandTool();
             }
 
             GameObject prefab = GetWorkerPrefab(Kind);
