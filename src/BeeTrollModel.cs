@@ -65,8 +65,8 @@ namespace BlueCollarTrolls
             for (int i = 0; i < white.Length; i++) white[i] = Color.white;
             mesh.colors = white;
             mesh.RecalculateTangents();
-            float flare = Mathf.Max(1f, s_fitHeight);
-            mesh.bounds = new Bounds(new Vector3(0f, flare * 0.5f, 0f), new Vector3(flare, flare + 0.4f, flare));
+            float boundsSize = Mathf.Max(1f, s_fitHeight);
+            mesh.bounds = new Bounds(new Vector3(0f, boundsSize * 0.5f, 0f), new Vector3(boundsSize, boundsSize + 0.4f, boundsSize));
 
             holder.AddComponent<MeshFilter>().sharedMesh = mesh;
             MeshRenderer mr = holder.AddComponent<MeshRenderer>();
@@ -107,7 +107,7 @@ namespace BlueCollarTrolls
             s_material.DisableKeyword("_ALPHATEST_ON");
             s_material.DisableKeyword("_ALPHABLEND_ON");
             s_material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-            s_material.renderQueue = 2000;
+            s_material.renderQueue = (int)RenderQueue.Geometry;
             return s_material;
         }
 

@@ -75,7 +75,6 @@ public class CollectorAirshipRig : MonoBehaviour
                 m_exhaustLip = lip.transform;
             }
         }
-        GameObject smoke = CollectorModel.TryAttachSmoke(m_exhaustLip);
-        m_smokeOn = smoke != null;
+        m_smokeOn = CollectorModel.TryAttachSmoke(m_exhaustLip) != null;
     }
 }

@@ -48,8 +48,7 @@ namespace BlueCollarTrolls
             GameObject custom = null;
             if (!string.IsNullOrEmpty(modelPath))
             {
-                var shader = FindPlotShader();
-                custom = ObjLoader.Load(modelPath, shader, false);
+                custom = ObjLoader.Load(modelPath, FindPlotShader(), false);
             }
 
             if (custom != null)
@@ -131,7 +130,7 @@ namespace BlueCollarTrolls
         {
             EnsureMaterials();
             bool anyMesh = false;
-            var bounds = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
+            var min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
             var max = new Vector3(float.MinValue, float.MinValue, float.MinValue);
             var meshes = model.GetComponentsInChildren<MeshFilter>(true);
             for (int m = 0; m < meshes.Length; m++)
@@ -144,7 +143,7 @@ namespace BlueCollarTrolls
                 for (int i = 0; i < verts.Length; i++)
                 {
                     var local = model.transform.InverseTransformPoint(tr.TransformPoint(verts[i]));
-                    bounds = Vector3.Min(bounds, local);
+                    min = Vector3.Min(min, local);
                     max = Vector3.Max(max, local);
                     anyMesh = true;
                 }
@@ -153,16 +152,16 @@ namespace BlueCollarTrolls
             if (!anyMesh)
                 return;
 
-            float span = Mathf.Min(max.x - bounds.x, max.z - bounds.z) * 0.72f;
+            float span = Mathf.Min(max.x - min.x, max.z - min.z) * 0.72f;
             float soilThick = 0.22f;
             float soilTop = max.y - 0.12f;
             var soil = GameObject.CreatePrimitive(PrimitiveType.Cube);
             soil.name = "SoilBed";
             soil.transform.SetParent(model.transform, false);
             soil.transform.localPosition = new Vector3(
-                (bounds.x + max.x) * 0.5f,
+                (min.x + max.x) * 0.5f,
                 soilTop - soilThick * 0.5f,
-                (bounds.z + max.z) * 0.5f);
+                (min.z + max.z) * 0.5f);
             soil.transform.localScale = new Vector3(span, soilThick, span);
             soil.layer = pieceLayer;
             var soilCol = soil.GetComponent<Collider>();

@@ -6,14 +6,13 @@ using Jotunn;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
-using U = BlueCollarTrolls.UnionRepModel;
 
 namespace BlueCollarTrolls
 {
     public static class FarmerModel
     {
-        private static U.Clip s_walk;
-        private static U.Clip s_plant;
+        private static UnionRepModel.Clip s_walk;
+        private static UnionRepModel.Clip s_plant;
         private static bool s_failed;
         private static Material s_material;
         private static float s_fitHeight;
@@ -23,7 +22,7 @@ namespace BlueCollarTrolls
             if (troll == null) return false;
             if (troll.GetComponentInChildren<FarmerPlayer>(true)) return true;
 
-            U.Clip walk, plant;
+            UnionRepModel.Clip walk, plant;
             try
             {
                 float height = MeasureLocalHeight(troll);
@@ -75,8 +74,8 @@ namespace BlueCollarTrolls
             renderer.sharedMaterial = GetMaterial(walk);
             renderer.shadowCastingMode = ShadowCastingMode.On;
 
-            var anim = go.AddComponent<FarmerPlayer>();
-            anim.Init(walk, plant != null ? plant : walk, mesh, verts, norms);
+            var player = go.AddComponent<FarmerPlayer>();
+            player.Init(walk, plant != null ? plant : walk, mesh, verts, norms);
 
             var hider = troll.GetComponent<UnionRepHider>();
             if (hider == null) hider = troll.AddComponent<UnionRepHider>();
@@ -88,7 +87,7 @@ namespace BlueCollarTrolls
             return true;
         }
 
-        private static Material GetMaterial(U.Clip clip)
+        private static Material GetMaterial(UnionRepModel.Clip clip)
         {
             if (s_material != null) return s_material;
             var shader = FarmPlotModel.FindPlotShader();
@@ -111,7 +110,7 @@ namespace BlueCollarTrolls
             s_material.DisableKeyword("_ALPHATEST_ON");
             s_material.DisableKeyword("_ALPHABLEND_ON");
             s_material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-            s_material.renderQueue = 2000;
+            s_material.renderQueue = (int)RenderQueue.Geometry;
             return s_material;
         }
 
@@ -128,7 +127,7 @@ namespace BlueCollarTrolls
             return flipped;
         }
 
-        private static U.Clip GetClip(ref U.Clip slot, string which, float height)
+        private static UnionRepModel.Clip GetClip(ref UnionRepModel.Clip slot, string which, float height)
         {
             if (slot != null) return slot;
             if (s_failed) return null;
@@ -139,7 +138,7 @@ namespace BlueCollarTrolls
             if (anim < 0) anim = which == "walk" ? 0 : 1;
             s_fitHeight = height;
             Jotunn.Logger.LogInfo("[Blue Collar Trolls] loading farmer " + which + " from " + path);
-            slot = U.Clip.Load(file, anim, height, true);
+            slot = UnionRepModel.Clip.Load(file, anim, height, true);
             return slot;
         }
 
@@ -209,7 +208,7 @@ namespace BlueCollarTrolls
     {
         public bool Planting;
 
-        private U.Clip m_walk, m_plant;
+        private UnionRepModel.Clip m_walk, m_plant;
         private Mesh m_mesh;
         private Vector3[] m_verts, m_norms;
         private float m_time;
@@ -217,7 +216,7 @@ namespace BlueCollarTrolls
         private Vector3 m_lastPos;
         private bool m_haveLast;
 
-        internal void Init(U.Clip walk, U.Clip plant, Mesh mesh, Vector3[] verts, Vector3[] norms)
+        internal void Init(UnionRepModel.Clip walk, UnionRepModel.Clip plant, Mesh mesh, Vector3[] verts, Vector3[] norms)
         {
             m_walk = walk; m_plant = plant; m_mesh = mesh; m_verts = verts; m_norms = norms;
         }
@@ -235,7 +234,7 @@ namespace BlueCollarTrolls
             m_lastPos = p;
             m_haveLast = true;
 
-            U.Clip clip = Planting ? m_plant : m_walk;
+            UnionRepModel.Clip clip = Planting ? m_plant : m_walk;
             if (Planting != m_wasPlanting) { m_time = 0f; m_wasPlanting = Planting; }
             if (!Planting && !moving) clip.Skin(0f, m_verts, m_norms, true);
             else

@@ -27,18 +27,18 @@ namespace BlueCollarTrolls
 
         public static float LocalScale(Mesh mesh, Transform parent, Transform troll, float configScale)
         {
-            float fine = configScale > 0f ? configScale : 1f;
-            if (mesh == null) { return fine; }
+            float userScale = configScale > 0f ? configScale : 1f;
+            if (mesh == null) { return userScale; }
             Vector3 size = mesh.bounds.size;
             float ownLength = Mathf.Max(size.x, Mathf.Max(size.y, size.z));
-            if (ownLength < 0.05f) { return fine; }
+            if (ownLength < 0.05f) { return userScale; }
 
             float trollScale = troll != null ? Mathf.Abs(troll.lossyScale.x) : 1f;
             if (trollScale < 0.001f) { trollScale = 1f; }
             float parentScale = parent != null ? Mathf.Abs(parent.lossyScale.x) : trollScale;
             if (parentScale < 0.001f) { parentScale = trollScale; }
 
-            return FittedLength * trollScale * fine / (parentScale * ownLength);
+            return FittedLength * trollScale * userScale / (parentScale * ownLength);
         }
     }
 
@@ -257,8 +257,8 @@ namespace BlueCollarTrolls
             mesh.colors = cols;
             mesh.RecalculateTangents();
 
-            float bounds = Mathf.Max(1f, s_fitHeight);
-            mesh.bounds = new Bounds(new Vector3(0f, bounds * 0.5f, 0f), new Vector3(bounds, bounds + 0.4f, bounds));
+            float boundsSize = Mathf.Max(1f, s_fitHeight);
+            mesh.bounds = new Bounds(new Vector3(0f, boundsSize * 0.5f, 0f), new Vector3(boundsSize, boundsSize + 0.4f, boundsSize));
 
             MeshFilter filter = root.AddComponent<MeshFilter>();
             filter.sharedMesh = mesh;
@@ -302,7 +302,7 @@ namespace BlueCollarTrolls
             s_material.DisableKeyword("_ALPHATEST_ON");
             s_material.DisableKeyword("_ALPHABLEND_ON");
             s_material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-            s_material.renderQueue = 2000;
+            s_material.renderQueue = (int)RenderQueue.Geometry;
             return s_material;
         }
 
@@ -379,15 +379,15 @@ namespace BlueCollarTrolls
         // The tallest renderer, measured in the troll's local scale.
         private static float MeasureLocalHeight(GameObject troll)
         {
-            float inverse = Mathf.Abs(troll.transform.lossyScale.y);
-            if (inverse < 0.001f) { inverse = 1f; }
+            float scaleY = Mathf.Abs(troll.transform.lossyScale.y);
+            if (scaleY < 0.001f) { scaleY = 1f; }
             float height = 0f;
             Renderer[] renderers = troll.GetComponentsInChildren<Renderer>(true);
             for (int i = 0; i < renderers.Length; i++)
             {
                 Renderer r = renderers[i];
                 if (r == null) { continue; }
-                float local = r.bounds.size.y / inverse;
+                float local = r.bounds.size.y / scaleY;
                 if (local > height && local < 40f) { height = local; }
             }
             return height > 0.5f ? height : 6f;
@@ -452,15 +452,15 @@ namespace BlueCollarTrolls
         {
             if (m_walk == null || m_mesh == null) { return; }
 
-            bool loop = false;
+            bool moving = false;
             Vector3 here = transform.position;
-            if (m_haveLast) { loop = Vector3.Distance(here, m_lastPos) / Mathf.Max(0.0001f, Time.deltaTime) > 0.35f; }
+            if (m_haveLast) { moving = Vector3.Distance(here, m_lastPos) / Mathf.Max(0.0001f, Time.deltaTime) > 0.35f; }
             m_lastPos = here; m_haveLast = true;
 
             UnionRepModel.Clip clip = Chopping ? m_chop : m_walk;
             if (Chopping != m_wasChopping) { m_time = 0f; m_wasChopping = Chopping; }
 
-            if (!Chopping && !loop) { clip.Skin(0f, m_verts, m_norms, true); }
+            if (!Chopping && !moving) { clip.Skin(0f, m_verts, m_norms, true); }
             else { m_time += Time.deltaTime; clip.Skin(m_time, m_verts, m_norms, true); }
 
             m_mesh.vertices = m_verts;
@@ -501,13 +501,13 @@ namespace BlueCollarTrolls
             // that keeps the first material's texture.
             Material first = source != null && source.Length > 0 ? source[0] : null;
             Shader shader = first != null ? first.shader : null;
-            bool textured = shader != null
+            bool shaderRenders = shader != null
                 && shader.name != "Hidden/InternalErrorShader"
                 && !shader.name.StartsWith("Hidden/");
-            if (textured && first != null) { return source; }
+            if (shaderRenders && first != null) { return source; }
 
-            Shader front = Shader.Find("Custom/Creature") ?? Shader.Find("Standard");
-            Material mat = new Material(front != null ? front : Shader.Find("Sprites/Default"));
+            Shader plainShader = Shader.Find("Custom/Creature") ?? Shader.Find("Standard");
+            Material mat = new Material(plainShader != null ? plainShader : Shader.Find("Sprites/Default"));
             mat.name = "TrollAxe_Mat";
             mat.color = Color.white;
             if (first != null && first.mainTexture != null) { mat.mainTexture = first.mainTexture; }

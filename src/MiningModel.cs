@@ -98,14 +98,14 @@ namespace BlueCollarTrolls
                 s_material.SetTexture("_BumpMap", clip.Normal);
                 s_material.EnableKeyword("_NORMALMAP");
             }
-            if (s_material.HasProperty("_Cull")) s_material.SetInt("_Cull", 0);
+            if (s_material.HasProperty("_Cull")) s_material.SetInt("_Cull", (int)CullMode.Off);
             s_material.doubleSidedGI = true;
             if (s_material.HasProperty("_Mode")) s_material.SetFloat("_Mode", 0f);
             if (s_material.HasProperty("_Cutoff")) s_material.SetFloat("_Cutoff", 0f);
             s_material.DisableKeyword("_ALPHATEST_ON");
             s_material.DisableKeyword("_ALPHABLEND_ON");
             s_material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-            s_material.renderQueue = 2000;
+            s_material.renderQueue = (int)RenderQueue.Geometry;
             return s_material;
         }
 
@@ -172,13 +172,13 @@ namespace BlueCollarTrolls
 
         private static float MeasureLocalHeight(GameObject troll)
         {
-            float k = Mathf.Abs(troll.transform.lossyScale.y);
-            if (k < 0.001f) k = 1f;
+            float scaleY = Mathf.Abs(troll.transform.lossyScale.y);
+            if (scaleY < 0.001f) scaleY = 1f;
             float best = 0f;
             foreach (var r in troll.GetComponentsInChildren<Renderer>(true))
             {
                 if (r == null) continue;
-                float local = r.bounds.size.y / k;
+                float local = r.bounds.size.y / scaleY;
                 if (local > best && local < 40f) best = local;
             }
             if (!(best > 0.5f)) best = 6f;

@@ -179,27 +179,27 @@ namespace BlueCollarTrolls
 
                     for (int fan = 1; fan < polyIdx.Length - 1; fan++)
                     {
-                        int a0 = polyIdx[0];
-                        int b0 = polyIdx[fan];
-                        int c0 = polyIdx[fan + 1];
+                        int ia = polyIdx[0];
+                        int ib = polyIdx[fan];
+                        int ic = polyIdx[fan + 1];
 
-                        if (a0 == b0 || a0 == c0 || b0 == c0)
+                        if (ia == ib || ia == ic || ib == ic)
                         {
                             continue;
                         }
 
-                        Vector3 va = meshVertices[a0];
-                        Vector3 vb = meshVertices[b0];
-                        Vector3 vc = meshVertices[c0];
+                        Vector3 va = meshVertices[ia];
+                        Vector3 vb = meshVertices[ib];
+                        Vector3 vc = meshVertices[ic];
                         Vector3 area = Vector3.Cross(vb - va, vc - va);
                         if (area.sqrMagnitude < 1e-10f)
                         {
                             continue;
                         }
 
-                        meshTriangles.Add(a0);
-                        meshTriangles.Add(b0);
-                        meshTriangles.Add(c0);
+                        meshTriangles.Add(ia);
+                        meshTriangles.Add(ib);
+                        meshTriangles.Add(ic);
                     }
                 }
             }
@@ -282,7 +282,7 @@ namespace BlueCollarTrolls
             mat.name = baseName + "_Mat";
             RememberAlbedo(mat.name, diffuse);
 
-            Material live = FindLiveCreatureMaterial();
+            Material live = FindLiveMaterial();
             if (live != null)
             {
                 ApplyLiveAlbedo(mat, live, diffuse);
@@ -349,7 +349,7 @@ namespace BlueCollarTrolls
             }
 
             mat.doubleSidedGI = true;
-            mat.renderQueue = 2000;
+            mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
 
             if (diffuse != null)
             {
@@ -368,7 +368,7 @@ namespace BlueCollarTrolls
             mat.name = materialName;
             RememberAlbedo(mat.name, diffuse);
 
-            Material live = FindLiveCreatureMaterial();
+            Material live = FindLiveMaterial();
             if (live != null)
             {
                 ApplyLiveAlbedo(mat, live, diffuse);
@@ -442,7 +442,7 @@ namespace BlueCollarTrolls
                 return s_liveMaterial;
             }
 
-            s_liveMaterial = FindLiveCreatureMaterial();
+            s_liveMaterial = FindLiveMaterial();
             return s_liveMaterial;
         }
 
@@ -491,7 +491,7 @@ namespace BlueCollarTrolls
             }
         }
 
-        private static Material FindLiveCreatureMaterial()
+        private static Material FindLiveMaterial()
         {
             string[] candidates =
             {

@@ -121,8 +121,7 @@ namespace BlueCollarTrolls
             try
             {
                 Jotunn.Logger.LogInfo($"[Blue Collar Trolls] Loading Union Hall model: {glbPath}");
-                byte[] fileBytes = File.ReadAllBytes(glbPath);
-                ParseGlb(fileBytes);
+                ParseGlb(File.ReadAllBytes(glbPath));
                 Jotunn.Logger.LogInfo("[Blue Collar Trolls] Union Hall model loaded successfully.");
             }
             catch (Exception ex)
@@ -303,10 +302,10 @@ namespace BlueCollarTrolls
                     foreach (var m in allMats)
                     {
                         if (m == null || m.shader == null || string.IsNullOrEmpty(m.shader.name)) continue;
-                        string ln = m.shader.name;
-                        if (ln == "Custom/Piece" || ln == "Custom/Creature" || ln == "Custom/StaticObject" || ln == "Standard")
+                        string shaderName = m.shader.name;
+                        if (shaderName == "Custom/Piece" || shaderName == "Custom/Creature" || shaderName == "Custom/StaticObject" || shaderName == "Standard")
                         {
-                            if (!ln.Contains("InternalError") && !ln.Contains("Error"))
+                            if (!shaderName.Contains("InternalError") && !shaderName.Contains("Error"))
                             {
                                 original = m;
                                 break;
@@ -392,7 +391,7 @@ namespace BlueCollarTrolls
             if (mat.HasProperty("_Mode")) mat.SetFloat("_Mode", 0);
             if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", 0.15f);
             if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", 0.0f);
-            if (mat.HasProperty("_Cull")) mat.SetFloat("_Cull", 0); // Off to prevent inverted/invisible faces
+            if (mat.HasProperty("_Cull")) mat.SetFloat("_Cull", (int)UnityEngine.Rendering.CullMode.Off); // to prevent inverted/invisible faces
 
             Jotunn.Logger.LogInfo($"[Blue Collar Trolls] Created material '{matName}' with shader '{mat.shader?.name}' (clonedFrom={original?.name ?? "direct"}).");
             return mat;

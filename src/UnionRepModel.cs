@@ -95,7 +95,7 @@ namespace BlueCollarTrolls
             if (clip.Diffuse != null) s_material.mainTexture = clip.Diffuse;
             s_material.DisableKeyword("_NORMALMAP");
             if (s_material.HasProperty("_Cull"))
-                s_material.SetInt("_Cull", 0); // Off
+                s_material.SetInt("_Cull", (int)CullMode.Off);
             return s_material;
         }
 
@@ -188,7 +188,7 @@ namespace BlueCollarTrolls
 
             public static Clip Load(byte[] file)
             {
-                return Load(file, 0, 4f, false);
+                return Load(file, 0, TargetHeight, false);
             }
 
             // animIndex picks a clip; lockHipsXZ drops horizontal pelvis translation for root-locked clips.
@@ -350,15 +350,15 @@ namespace BlueCollarTrolls
                     {
                         string nm = m_nodeNames[i] ?? "";
                         int cut = nm.LastIndexOf(':');
-                        string short0 = cut >= 0 ? nm.Substring(cut + 1) : nm;
-                        if (short0 == shortName) { idx = i; break; }
+                        string nodeShortName = cut >= 0 ? nm.Substring(cut + 1) : nm;
+                        if (nodeShortName == shortName) { idx = i; break; }
                     }
                 }
                 if (idx < 0) return false;
-                Matrix4x4 local = m_world[idx];
-                Vector3 p = local.MultiplyPoint3x4(Vector3.zero);
-                Vector3 fwd = local.MultiplyVector(Vector3.forward);
-                Vector3 up = local.MultiplyVector(Vector3.up);
+                Matrix4x4 world = m_world[idx];
+                Vector3 p = world.MultiplyPoint3x4(Vector3.zero);
+                Vector3 fwd = world.MultiplyVector(Vector3.forward);
+                Vector3 up = world.MultiplyVector(Vector3.up);
                 if (m_fitted)
                 {
                     p = new Vector3(-(p.x - m_fitCx) * m_fitScale, (p.y - m_fitMinY) * m_fitScale, (p.z - m_fitCz) * m_fitScale);
