@@ -172,7 +172,7 @@ namespace BlueCollarTrolls
                 }
                 catch (Exception ex)
                 {
-                    Jotunn.Logger.LogWarning((object)("Blue Collar Trolls: " + ex.Message));
+                    Jotunn.Logger.LogWarning("Blue Collar Trolls: " + ex.Message);
                     return fallback;
                 }
             }
@@ -196,13 +196,13 @@ namespace BlueCollarTrolls
             });
             if (!done.Wait(TimeSpan.FromSeconds(3)))
             {
-                Jotunn.Logger.LogWarning((object)"Blue Collar Trolls: the labor dashboard gave up waiting on the game thread.");
+                Jotunn.Logger.LogWarning("Blue Collar Trolls: the labor dashboard gave up waiting on the game thread.");
                 return fallback;
             }
 
             if (slot.Error != null)
             {
-                Jotunn.Logger.LogWarning((object)("Blue Collar Trolls: labor dashboard request failed: " + slot.Error.Message));
+                Jotunn.Logger.LogWarning("Blue Collar Trolls: labor dashboard request failed: " + slot.Error.Message);
                 return fallback;
             }
 
@@ -324,28 +324,28 @@ namespace BlueCollarTrolls
             // still wins: DefaultsMigrated is saved, so the bump cannot repeat.
             ConfigEntry<bool> migrated = Config.Bind("General", "DefaultsMigrated", false,
                                      "Set once the sorting range and axe scale of older builds were bumped to the new defaults.");
-            if (!migrated.Value && Settings[3].Range.Value <= 30f)
+            if (!migrated.Value && Settings[(int)TrolwardKind.Sorting].Range.Value <= 30f)
             {
-                Settings[3].Range.Value = 60f;
+                Settings[(int)TrolwardKind.Sorting].Range.Value = 60f;
                 Config.Save();
-                Jotunn.Logger.LogInfo((object)"Blue Collar Trolls: bumped Sorting (cleanup boy) range to 60m");
+                Jotunn.Logger.LogInfo("Blue Collar Trolls: bumped Sorting (cleanup boy) range to 60m");
             }
             if (!migrated.Value && AxeScale.Value <= 0.3f)
             {
                 AxeScale.Value = 1f;
                 Config.Save();
-                Jotunn.Logger.LogInfo((object)"Blue Collar Trolls: bumped AxeScale to 1 (tool model now shares the troll's own scale)");
+                Jotunn.Logger.LogInfo("Blue Collar Trolls: bumped AxeScale to 1 (tool model now shares the troll's own scale)");
             }
             migrated.Value = true;
 
             try
             {
                 new Harmony(PluginGUID).PatchAll();
-                Jotunn.Logger.LogInfo((object)"Blue Collar Trolls: Harmony patches applied successfully.");
+                Jotunn.Logger.LogInfo("Blue Collar Trolls: Harmony patches applied successfully.");
             }
             catch (Exception ex)
             {
-                Jotunn.Logger.LogError((object)$"{PluginName}: Harmony patching failed: {ex}");
+                Jotunn.Logger.LogError($"{PluginName}: Harmony patching failed: {ex}");
             }
 
             if (GetComponent<UnionGui>() == null)
@@ -369,11 +369,11 @@ namespace BlueCollarTrolls
 
             if (EnableWebGui.Value)
             {
-                int num = ((WebPort.Value > 0) ? WebPort.Value : 8790);
-                m_webGui = new BlueCollarWebGui(this, num);
+                int port = WebPort.Value > 0 ? WebPort.Value : 8790;
+                m_webGui = new BlueCollarWebGui(this, port);
                 m_webGui.Start();
             }
-            Jotunn.Logger.LogInfo((object)$"{PluginName} {PluginVersion} loading...");
+            Jotunn.Logger.LogInfo($"{PluginName} {PluginVersion} loading...");
 
             PrefabManager.OnVanillaPrefabsAvailable += OnVanillaPrefabsAvailable;
             PieceManager.OnPiecesRegistered += OnPiecesRegistered;
@@ -404,37 +404,37 @@ namespace BlueCollarTrolls
                 return; // nothing of ours is loaded yet, try again in a while
             }
 
-            float num = Mathf.Max(0.5f, CleanupRadius.Value);
-            float num2 = num * num;
-            int num3 = 0;
-            string[] array = new string[3] { "Troll", "Haldor", "Dvergr" };
-            foreach (string text in array)
+            float radius = Mathf.Max(0.5f, CleanupRadius.Value);
+            float radiusSqr = radius * radius;
+            int removedCount = 0;
+            string[] strayPrefabNames = new string[3] { "Troll", "Haldor", "Dvergr" };
+            foreach (string prefabName in strayPrefabNames)
             {
-                List<ZDO> list = new List<ZDO>();
-                int item = 0;
+                List<ZDO> zdos = new List<ZDO>();
+                int index = 0;
                 do
                 {
                 }
-                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(text, list, ref item));
-                foreach (ZDO zDO in list)
+                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefabName, zdos, ref index));
+                foreach (ZDO zdo in zdos)
                 {
-                    if (zDO != null && zDO.IsOwner() && zDO.Persistent)
+                    if (zdo != null && zdo.IsOwner() && zdo.Persistent)
                     {
-                        Vector3 position = zDO.GetPosition();
-                        foreach (Trolward val in wards)
+                        Vector3 position = zdo.GetPosition();
+                        foreach (Trolward ward in wards)
                         {
-                            if (val == null)
+                            if (ward == null)
                             {
                                 continue;
                             }
 
-                            Vector3 vector = val.transform.position - position;
-                            vector.y = 0f;
-                            if (vector.sqrMagnitude <= num2)
+                            Vector3 offset = ward.transform.position - position;
+                            offset.y = 0f;
+                            if (offset.sqrMagnitude <= radiusSqr)
                             {
-                                ZDOMan.instance.DestroyZDO(zDO);
-                                num3++;
-                                Jotunn.Logger.LogWarning((object)$"[Blue Collar Trolls] removed a stray {text} at {position} ({vector.magnitude:0.0} m from a ward) that an older build had saved into this world.");
+                                ZDOMan.instance.DestroyZDO(zdo);
+                                removedCount++;
+                                Jotunn.Logger.LogWarning($"[Blue Collar Trolls] removed a stray {prefabName} at {position} ({offset.magnitude:0.0} m from a ward) that an older build had saved into this world.");
                                 break;
                             }
                         }
@@ -443,9 +443,9 @@ namespace BlueCollarTrolls
             }
 
             s_cleanupDone = true;
-            if (num3 > 0)
+            if (removedCount > 0)
             {
-                Jotunn.Logger.LogWarning((object)$"[Blue Collar Trolls] removed {num3} stray hire(s). Any left elsewhere are next to a ward that is not currently loaded, and will be cleaned when you load that area.");
+                Jotunn.Logger.LogWarning($"[Blue Collar Trolls] removed {removedCount} stray hire(s). Any left elsewhere are next to a ward that is not currently loaded, and will be cleaned when you load that area.");
             }
         }
 
@@ -492,21 +492,21 @@ namespace BlueCollarTrolls
                     int removed = 0;
                     foreach (string prefab in cropPrefabs)
                     {
-                        List<ZDO> list = new List<ZDO>();
-                        int item = 0;
-                        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, list, ref item))
+                        List<ZDO> zdos = new List<ZDO>();
+                        int index = 0;
+                        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, zdos, ref index))
                         {
                             yield return null;
                         }
                         int destroyedThisFrame = 0;
-                        foreach (ZDO zDO in list)
+                        foreach (ZDO zdo in zdos)
                         {
-                            if (zDO != null && zDO.IsOwner() && zDO.Persistent)
+                            if (zdo != null && zdo.IsOwner() && zdo.Persistent)
                             {
-                                long creator = zDO.GetLong(ZDOVars.s_creator, 0L);
+                                long creator = zdo.GetLong(ZDOVars.s_creator, 0L);
                                 if (creator == 0L)
                                 {
-                                    ZDOMan.instance.DestroyZDO(zDO);
+                                    ZDOMan.instance.DestroyZDO(zdo);
                                     removed++;
                                     destroyedThisFrame++;
                                     // Pause after every 20 removals.
@@ -521,7 +521,7 @@ namespace BlueCollarTrolls
                     }
                     if (removed > 0)
                     {
-                        Jotunn.Logger.LogWarning((object)$"[Blue Collar Trolls] Cleared {removed} phantom crop ZDOs that lacked a creator ID!");
+                        Jotunn.Logger.LogWarning($"[Blue Collar Trolls] Cleared {removed} phantom crop ZDOs that lacked a creator ID!");
                     }
                     yield return new UnityEngine.WaitForSeconds(CleanupInterval);
                 }
@@ -540,7 +540,7 @@ namespace BlueCollarTrolls
                 }
                 catch (Exception ex)
                 {
-                    Jotunn.Logger.LogWarning((object)("Blue Collar Trolls: " + ex.Message));
+                    Jotunn.Logger.LogWarning("Blue Collar Trolls: " + ex.Message);
                 }
             }
 
@@ -628,7 +628,7 @@ namespace BlueCollarTrolls
             {
                 m_piecesKnown = true;
                 RefreshHammerCategories();
-                Jotunn.Logger.LogInfo((object)"Blue Collar Trolls: all build pieces unlocked and known in Hammer menu.");
+                Jotunn.Logger.LogInfo("Blue Collar Trolls: all build pieces unlocked and known in Hammer menu.");
             }
         }
 
@@ -687,13 +687,13 @@ namespace BlueCollarTrolls
                 return;
             }
 
-            GameObject baseWard = FindPieceBasePrefab();
-            if (baseWard == null)
+            GameObject basePrefab = FindPieceBasePrefab();
+            if (basePrefab == null)
             {
                 if (!m_loggedFindFailure)
                 {
                     m_loggedFindFailure = true;
-                    Jotunn.Logger.LogWarning((object)("Blue Collar Trolls: base piece not found yet (" + s_wardFindDiagnostic + "). Retrying."));
+                    Jotunn.Logger.LogWarning("Blue Collar Trolls: base piece not found yet (" + s_wardFindDiagnostic + "). Retrying.");
                 }
                 return;
             }
@@ -704,11 +704,11 @@ namespace BlueCollarTrolls
                 {
                     try
                     {
-                        RegisterPrefab(i, baseWard);
+                        RegisterPrefab(i, basePrefab);
                     }
                     catch (Exception ex)
                     {
-                        Jotunn.Logger.LogError((object)$"Blue Collar Trolls: failed to register '{PieceNames[i]}': {ex}");
+                        Jotunn.Logger.LogError($"Blue Collar Trolls: failed to register '{PieceNames[i]}': {ex}");
                     }
                 }
             }
@@ -885,12 +885,12 @@ namespace BlueCollarTrolls
             return null;
         }
 
-        private void RegisterPrefab(int kind, GameObject baseWard)
+        private void RegisterPrefab(int kind, GameObject basePrefab)
         {
-            GameObject clone = PrefabManager.Instance.CreateClonedPrefab(PrefabNames[kind], baseWard);
+            GameObject clone = PrefabManager.Instance.CreateClonedPrefab(PrefabNames[kind], basePrefab);
             if (clone == null)
             {
-                Jotunn.Logger.LogWarning((object)$"Blue Collar Trolls: failed to clone the base piece for '{PieceNames[kind]}'.");
+                Jotunn.Logger.LogWarning($"Blue Collar Trolls: failed to clone the base piece for '{PieceNames[kind]}'.");
                 return;
             }
 
@@ -916,7 +916,7 @@ namespace BlueCollarTrolls
             PrefabManager.Instance.AddPrefab(clone);
             PrefabRegistered[kind] = true;
             ForceRegisterInZNetScene(clone);
-            Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: registered '{PrefabNames[kind]}' ({PieceNames[kind]}) cloned from '{baseWard.name}' buildable={(clone.GetComponent<Piece>() != null)}/{(clone.GetComponent<WearNTear>() != null)}/{(clone.GetComponent<Container>() != null)}.");
+            Jotunn.Logger.LogInfo($"Blue Collar Trolls: registered '{PrefabNames[kind]}' ({PieceNames[kind]}) cloned from '{basePrefab.name}' buildable={(clone.GetComponent<Piece>() != null)}/{(clone.GetComponent<WearNTear>() != null)}/{(clone.GetComponent<Container>() != null)}.");
         }
 
         // Idempotently adds the prefab to ZNetScene's prefab list and
@@ -950,7 +950,7 @@ namespace BlueCollarTrolls
             }
             catch (Exception ex)
             {
-                Jotunn.Logger.LogWarning((object)$"Blue Collar Trolls: could not force-register '{prefab.name}' in ZNetScene name table: {ex}");
+                Jotunn.Logger.LogWarning($"Blue Collar Trolls: could not force-register '{prefab.name}' in ZNetScene name table: {ex}");
             }
         }
 
@@ -990,7 +990,7 @@ namespace BlueCollarTrolls
                         }
                         catch (Exception ex)
                         {
-                            Jotunn.Logger.LogError((object)$"Blue Collar Trolls: failed to add '{PieceNames[i]}' to the Hammer menu: {ex}");
+                            Jotunn.Logger.LogError($"Blue Collar Trolls: failed to add '{PieceNames[i]}' to the Hammer menu: {ex}");
                         }
                     }
                 }
@@ -1009,7 +1009,7 @@ namespace BlueCollarTrolls
                         }
                         catch (Exception ex)
                         {
-                            Jotunn.Logger.LogError((object)$"Blue Collar Trolls: failed to add '{PlotPieceNames[i]}' to the Hammer menu: {ex}");
+                            Jotunn.Logger.LogError($"Blue Collar Trolls: failed to add '{PlotPieceNames[i]}' to the Hammer menu: {ex}");
                         }
                     }
                 }
@@ -1029,7 +1029,7 @@ namespace BlueCollarTrolls
                 }
                 catch (Exception ex)
                 {
-                    Jotunn.Logger.LogError((object)$"Blue Collar Trolls: failed to add 'Claim Stake' to the Hammer menu: {ex}");
+                    Jotunn.Logger.LogError($"Blue Collar Trolls: failed to add 'Claim Stake' to the Hammer menu: {ex}");
                 }
             }
             if (s_collectorRegistered && !m_collectorMenuAdded)
@@ -1041,7 +1041,7 @@ namespace BlueCollarTrolls
                 }
                 catch (Exception ex)
                 {
-                    Jotunn.Logger.LogError((object)$"Blue Collar Trolls: failed to add 'Collector Stake' to the Hammer menu: {ex}");
+                    Jotunn.Logger.LogError($"Blue Collar Trolls: failed to add 'Collector Stake' to the Hammer menu: {ex}");
                 }
             }
         }
@@ -1075,15 +1075,15 @@ namespace BlueCollarTrolls
             try
             {
                 PieceManager.Instance.RegisterPieceInPieceTable(prefab, "Hammer", "DFG");
-                Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: registered '{PieceNames[kind]}' in the Hammer PieceTable under 'DFG'.");
+                Jotunn.Logger.LogInfo($"Blue Collar Trolls: registered '{PieceNames[kind]}' in the Hammer PieceTable under 'DFG'.");
             }
             catch (Exception ex)
             {
-                Jotunn.Logger.LogError((object)$"Blue Collar Trolls: could not register '{PieceNames[kind]}' in the Hammer PieceTable: {ex}");
+                Jotunn.Logger.LogError($"Blue Collar Trolls: could not register '{PieceNames[kind]}' in the Hammer PieceTable: {ex}");
             }
 
             FinalizeBuildablePiece(prefab, kind);
-            Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: added '{PieceNames[kind]}' build piece to the Hammer menu.");
+            Jotunn.Logger.LogInfo($"Blue Collar Trolls: added '{PieceNames[kind]}' build piece to the Hammer menu.");
         }
 
         private static ItemDrop ResolveStoneItem()
@@ -1150,7 +1150,7 @@ namespace BlueCollarTrolls
             if (stoneItem == null)
             {
                 piece.m_resources = new Piece.Requirement[0];
-                Jotunn.Logger.LogWarning((object)$"Blue Collar Trolls: '{PieceNames[kind]}' has no build cost - a usable Stone item was not found.");
+                Jotunn.Logger.LogWarning($"Blue Collar Trolls: '{PieceNames[kind]}' has no build cost - a usable Stone item was not found.");
             }
             else
             {
@@ -1160,8 +1160,8 @@ namespace BlueCollarTrolls
                 };
             }
 
-            Jotunn.Logger.LogInfo((object)($"Blue Collar Trolls: '{PieceNames[kind]}' build cost = " +
-                (stoneItem != null ? "10 Stone (real item)" : "none") + $", category={piece.m_category}, usage={piece.m_usage}."));
+            Jotunn.Logger.LogInfo($"Blue Collar Trolls: '{PieceNames[kind]}' build cost = " +
+                (stoneItem != null ? "10 Stone (real item)" : "none") + $", category={piece.m_category}, usage={piece.m_usage}.");
         }
 
         // Registers the 4x4 and 8x8 farm plots.
@@ -1181,11 +1181,11 @@ namespace BlueCollarTrolls
                         prefab.SetActive(true);
                         PlotPrefabRegistered[index] = true;
                         ForceRegisterInZNetScene(prefab);
-                        Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: registered '{PlotPrefabNames[index]}' ({PlotPieceNames[index]}).");
+                        Jotunn.Logger.LogInfo($"Blue Collar Trolls: registered '{PlotPrefabNames[index]}' ({PlotPieceNames[index]}).");
                     }
                     catch (Exception ex)
                     {
-                        Jotunn.Logger.LogError((object)$"Blue Collar Trolls: failed to register plot '{PlotPieceNames[index]}': {ex}");
+                        Jotunn.Logger.LogError($"Blue Collar Trolls: failed to register plot '{PlotPieceNames[index]}': {ex}");
                     }
                 }
             }
@@ -1208,11 +1208,11 @@ namespace BlueCollarTrolls
                         prefab.SetActive(true);
                         PlotPrefabRegistered[index] = true;
                         ForceRegisterInZNetScene(prefab);
-                        Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: registered '{PlotPrefabNames[index]}' ({PlotPieceNames[index]}).");
+                        Jotunn.Logger.LogInfo($"Blue Collar Trolls: registered '{PlotPrefabNames[index]}' ({PlotPieceNames[index]}).");
                     }
                     catch (Exception ex)
                     {
-                        Jotunn.Logger.LogError((object)$"Blue Collar Trolls: failed to register plot '{PlotPieceNames[index]}': {ex}");
+                        Jotunn.Logger.LogError($"Blue Collar Trolls: failed to register plot '{PlotPieceNames[index]}': {ex}");
                     }
                 }
             }
@@ -1231,7 +1231,7 @@ namespace BlueCollarTrolls
                 if (!s_loggedMissingSign)
                 {
                     s_loggedMissingSign = true;
-                    Jotunn.Logger.LogWarning((object)"Blue Collar Trolls: sign prefab is not loaded yet. Claim Stake will be added once it is.");
+                    Jotunn.Logger.LogWarning("Blue Collar Trolls: sign prefab is not loaded yet. Claim Stake will be added once it is.");
                 }
                 return;
             }
@@ -1239,7 +1239,7 @@ namespace BlueCollarTrolls
             GameObject clone = PrefabManager.Instance.CreateClonedPrefab(ClaimPrefabName, sign);
             if (clone == null)
             {
-                Jotunn.Logger.LogWarning((object)"Blue Collar Trolls: failed to clone the sign for the Claim Stake.");
+                Jotunn.Logger.LogWarning("Blue Collar Trolls: failed to clone the sign for the Claim Stake.");
                 return;
             }
 
@@ -1263,7 +1263,7 @@ namespace BlueCollarTrolls
             clone.SetActive(true);
             ForceRegisterInZNetScene(clone);
             s_claimRegistered = true;
-            Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: registered '{ClaimPrefabName}' (Claim Stake) cloned from '{sign.name}'.");
+            Jotunn.Logger.LogInfo($"Blue Collar Trolls: registered '{ClaimPrefabName}' (Claim Stake) cloned from '{sign.name}'.");
         }
 
         private void AddClaimPiece()
@@ -1295,7 +1295,7 @@ namespace BlueCollarTrolls
             }
             catch (Exception ex)
             {
-                Jotunn.Logger.LogError((object)$"Blue Collar Trolls: could not register 'Claim Stake' in the Hammer PieceTable: {ex}");
+                Jotunn.Logger.LogError($"Blue Collar Trolls: could not register 'Claim Stake' in the Hammer PieceTable: {ex}");
             }
 
             if (existingPiece != null)
@@ -1320,7 +1320,7 @@ namespace BlueCollarTrolls
                 }
             }
 
-            Jotunn.Logger.LogInfo((object)"Blue Collar Trolls: added 'Claim Stake' build piece to the Hammer menu.");
+            Jotunn.Logger.LogInfo("Blue Collar Trolls: added 'Claim Stake' build piece to the Hammer menu.");
         }
 
         // The collector stake: the same signpost clone the claim stake uses,
@@ -1341,7 +1341,7 @@ namespace BlueCollarTrolls
             GameObject clone = PrefabManager.Instance.CreateClonedPrefab(CollectorPrefabName, sign);
             if (clone == null)
             {
-                Jotunn.Logger.LogWarning((object)"Blue Collar Trolls: failed to clone the sign for the Collector Stake.");
+                Jotunn.Logger.LogWarning("Blue Collar Trolls: failed to clone the sign for the Collector Stake.");
                 return;
             }
 
@@ -1365,7 +1365,7 @@ namespace BlueCollarTrolls
             clone.SetActive(true);
             ForceRegisterInZNetScene(clone);
             s_collectorRegistered = true;
-            Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: registered '{CollectorPrefabName}' (Collector Stake) cloned from '{sign.name}'.");
+            Jotunn.Logger.LogInfo($"Blue Collar Trolls: registered '{CollectorPrefabName}' (Collector Stake) cloned from '{sign.name}'.");
         }
 
         private void AddCollectorPiece()
@@ -1397,7 +1397,7 @@ namespace BlueCollarTrolls
             }
             catch (Exception ex)
             {
-                Jotunn.Logger.LogError((object)$"Blue Collar Trolls: could not register 'Collector Stake' in the Hammer PieceTable: {ex}");
+                Jotunn.Logger.LogError($"Blue Collar Trolls: could not register 'Collector Stake' in the Hammer PieceTable: {ex}");
             }
 
             if (existingPiece != null)
@@ -1422,7 +1422,7 @@ namespace BlueCollarTrolls
                 }
             }
 
-            Jotunn.Logger.LogInfo((object)"Blue Collar Trolls: added 'Collector Stake' build piece to the Hammer menu.");
+            Jotunn.Logger.LogInfo("Blue Collar Trolls: added 'Collector Stake' build piece to the Hammer menu.");
         }
 
         private static void EnsurePlotBuildableComponents(GameObject prefab, int index, int size)
@@ -1495,14 +1495,14 @@ namespace BlueCollarTrolls
             try
             {
                 PieceManager.Instance.RegisterPieceInPieceTable(prefab, "Hammer", "DFG");
-                Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: registered '{PlotPieceNames[index]}' in the Hammer PieceTable under 'DFG'.");
+                Jotunn.Logger.LogInfo($"Blue Collar Trolls: registered '{PlotPieceNames[index]}' in the Hammer PieceTable under 'DFG'.");
             }
             catch (Exception ex)
             {
-                Jotunn.Logger.LogError((object)$"Blue Collar Trolls: could not register '{PlotPieceNames[index]}' in the Hammer PieceTable: {ex}");
+                Jotunn.Logger.LogError($"Blue Collar Trolls: could not register '{PlotPieceNames[index]}' in the Hammer PieceTable: {ex}");
             }
             FinalizePlotBuildablePiece(prefab, index);
-            Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: added '{PlotPieceNames[index]}' build piece to the Hammer menu.");
+            Jotunn.Logger.LogInfo($"Blue Collar Trolls: added '{PlotPieceNames[index]}' build piece to the Hammer menu.");
         }
 
         private static void FinalizePlotBuildablePiece(GameObject prefab, int index)
@@ -1538,7 +1538,7 @@ namespace BlueCollarTrolls
             }
             piece.m_resources = resources.ToArray();
 
-            Jotunn.Logger.LogInfo((object)$"Blue Collar Trolls: '{PlotPieceNames[index]}' build cost = {woodAmount} Wood, {stoneAmount} Stone.");
+            Jotunn.Logger.LogInfo($"Blue Collar Trolls: '{PlotPieceNames[index]}' build cost = {woodAmount} Wood, {stoneAmount} Stone.");
         }
 
         private static ItemDrop ResolveWoodItem()
@@ -1686,7 +1686,7 @@ namespace BlueCollarTrolls
                 s_loggedStorageScan = true;
                 string chestList = chestNames.Count > 0 ? string.Join(", ", chestNames) : "(none chest-like)";
                 string allList = allContainers.Count > 0 ? string.Join(", ", allContainers) : "(none)";
-                Jotunn.Logger.LogInfo((object)("Blue Collar Trolls: dues box storage scan -> chest-like: " + chestList + "; all containers: " + allList));
+                Jotunn.Logger.LogInfo("Blue Collar Trolls: dues box storage scan -> chest-like: " + chestList + "; all containers: " + allList);
             }
             return fallback;
         }

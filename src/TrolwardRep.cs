@@ -170,50 +170,50 @@ namespace BlueCollarTrolls
             var options = new List<string>();
             if (status == 2)
             {
-                switch (kind)
+                switch ((TrolwardKind)kind)
                 {
-                    case 0: options.Add("Dues are in arrears. The boys are sharpening axes and staring. Morale."); break;
-                    case 1: options.Add("No food, no pick-ups. That's the whole platform."); break;
-                    case 2: options.Add("The harvest crew walked off the plot. Sickle down, breakfast first."); break;
-                    case 3: options.Add("The walkout is total, inventory frozen mid-sort. You didn't feed them, so that's on you."); break;
-                    case 4: options.Add("They're picketing the gate. The wolves are watching. This is leverage."); break;
+                    case TrolwardKind.Lumber: options.Add("Dues are in arrears. The boys are sharpening axes and staring. Morale."); break;
+                    case TrolwardKind.Mining: options.Add("No food, no pick-ups. That's the whole platform."); break;
+                    case TrolwardKind.Farming: options.Add("The harvest crew walked off the plot. Sickle down, breakfast first."); break;
+                    case TrolwardKind.Sorting: options.Add("The walkout is total, inventory frozen mid-sort. You didn't feed them, so that's on you."); break;
+                    case TrolwardKind.Defense: options.Add("They're picketing the gate. The wolves are watching. This is leverage."); break;
                 }
                 options.Add("Management has 24 hours. The boys know where the pantry is.");
                 options.Add("The larder's empty and somebody is going to hear about it.");
             }
             else if (status == 1)
             {
-                switch (kind)
+                switch ((TrolwardKind)kind)
                 {
-                    case 0: options.Add("Clear-cut green-lit. The boys still grumble the axe budget's frozen."); break;
-                    case 1: options.Add("The quarry crew filed a grievance about dust in the lunch pails."); break;
-                    case 2: options.Add("The crop union is demanding rubber boots and a ladder they refuse to climb."); break;
-                    case 3: options.Add("Somebody keeps finding cheese where cheese doesn't belong. Hazard pay."); break;
-                    case 4: options.Add("Night shift again. The boys want a hot-meal allowance at sunrise."); break;
+                    case TrolwardKind.Lumber: options.Add("Clear-cut green-lit. The boys still grumble the axe budget's frozen."); break;
+                    case TrolwardKind.Mining: options.Add("The quarry crew filed a grievance about dust in the lunch pails."); break;
+                    case TrolwardKind.Farming: options.Add("The crop union is demanding rubber boots and a ladder they refuse to climb."); break;
+                    case TrolwardKind.Sorting: options.Add("Somebody keeps finding cheese where cheese doesn't belong. Hazard pay."); break;
+                    case TrolwardKind.Defense: options.Add("Night shift again. The boys want a hot-meal allowance at sunrise."); break;
                 }
                 options.Add("Dues received. The boys are back on the clock.");
                 options.Add("Contract's satisfied. For now. We'll see about the weekend.");
             }
             else if (status == 3)
             {
-                switch (kind)
+                switch ((TrolwardKind)kind)
                 {
-                    case 0: options.Add("No axe on the ledger. The crew can't cut a thing until management signs one over."); break;
-                    case 1: options.Add("The crew's got no pickaxe. You don't mine a rock with a spoon, brother."); break;
-                    case 4: options.Add("Equipment's still the club. A better one in the box would raise morale. Funny how that works."); break;
+                    case TrolwardKind.Lumber: options.Add("No axe on the ledger. The crew can't cut a thing until management signs one over."); break;
+                    case TrolwardKind.Mining: options.Add("The crew's got no pickaxe. You don't mine a rock with a spoon, brother."); break;
+                    case TrolwardKind.Defense: options.Add("Equipment's still the club. A better one in the box would raise morale. Funny how that works."); break;
                 }
                 options.Add("Equipment's on paper only. No tool, no work. Talk to the box.");
                 options.Add("The boys are clocked in and standing around. With no gear, that's a field trip.");
             }
             else
             {
-                switch (kind)
+                switch ((TrolwardKind)kind)
                 {
-                    case 0: options.Add("They're leaning on their sticks. Classic."); break;
-                    case 1: options.Add("Break time. The pickaxes stay where they dropped them."); break;
-                    case 2: options.Add("On break. The crops aren't going anywhere, apparently."); break;
-                    case 3: options.Add("On break. The cheese is safe. This time."); break;
-                    case 4: options.Add("The boys are on break. Union rules. The gate is still watched."); break;
+                    case TrolwardKind.Lumber: options.Add("They're leaning on their sticks. Classic."); break;
+                    case TrolwardKind.Mining: options.Add("Break time. The pickaxes stay where they dropped them."); break;
+                    case TrolwardKind.Farming: options.Add("On break. The crops aren't going anywhere, apparently."); break;
+                    case TrolwardKind.Sorting: options.Add("On break. The cheese is safe. This time."); break;
+                    case TrolwardKind.Defense: options.Add("The boys are on break. Union rules. The gate is still watched."); break;
                 }
                 options.Add("The boys are on break. Union rules.");
             }
