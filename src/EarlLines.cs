@@ -75,9 +75,8 @@ namespace BlueCollarTrolls
             if (player == null || Chat.instance == null) return;
             float radius = BlueCollarTrollsPlugin.HudRange != null
                 ? Mathf.Max(8f, BlueCollarTrollsPlugin.HudRange.Value) : 40f;
-            float bestSqr = radius * radius;
             var origin = player.transform.position;
-            TrolwardRep best = null; float bestScore = bestSqr;
+            TrolwardRep best = null; float bestScore = radius * radius;
             for (int i = s_live.Count - 1; i >= 0; i--)
             {
                 var live = s_live[i];

@@ -92,13 +92,13 @@ namespace BlueCollarTrolls
         {
             get
             {
-                return m_zdo != null ? Mathf.Clamp(m_zdo.GetInt(CropKey, 0), 0, 16) : 0;
+                return m_zdo != null ? Mathf.Clamp(m_zdo.GetInt(CropKey, 0), 0, GrowCatalog.MaxId) : 0;
             }
             set
             {
                 if (m_zdo != null && m_nview != null && m_nview.IsValid())
                 {
-                    m_zdo.Set(CropKey, Mathf.Clamp(value, 0, 16));
+                    m_zdo.Set(CropKey, Mathf.Clamp(value, 0, GrowCatalog.MaxId));
                 }
             }
         }
@@ -455,8 +455,7 @@ namespace BlueCollarTrolls
         {
             if (hold) return false;
 
-            UnionGui gui = UnionGui.Instance;
-            gui?.OpenPlot(this);
+            UnionGui.Instance?.OpenPlot(this);
             return true;
         }
 
